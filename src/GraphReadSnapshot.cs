@@ -10,7 +10,7 @@ using PelraNor.Schema;
 using PelraNor.Storage;
 using PelraNor.Text;
 using PelraNor.Vector;
-using MishimaWire;
+using LorrovexWire;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -119,7 +119,7 @@ public sealed class GraphReadSnapshot : IDisposable
 
     public GraphCatalog Catalog { get; }
 
-    public Result<ImmutableArray<GraphVertexView>> TryEnumerateVertices(MishimaTypeDescriptor? propertyType = null)
+    public Result<ImmutableArray<GraphVertexView>> TryEnumerateVertices(LorrovexTypeDescriptor? propertyType = null)
     {
         // Each public read checks disposal first; Dispose only sets the flag, and calls already
         // running keep going.
@@ -193,7 +193,7 @@ public sealed class GraphReadSnapshot : IDisposable
     public Result<GraphGeoSearchResult> TrySearchGeo(
         string labelName,
         string propertyFieldName,
-        MishimaEnvelope queryBbox,
+        LorrovexEnvelope queryBbox,
         GraphGeoBboxPredicate predicate,
         int limit)
     {
@@ -224,7 +224,7 @@ public sealed class GraphReadSnapshot : IDisposable
     public Result<GraphExplainPlan> TryExplainGeoSearch(
         string labelName,
         string propertyFieldName,
-        MishimaEnvelope queryBbox,
+        LorrovexEnvelope queryBbox,
         GraphGeoBboxPredicate predicate,
         int limit)
     {

@@ -2,7 +2,7 @@ using Robotico.Result;
 using Robotico.Result.Errors;
 using PelraNor.Format;
 using PelraNor.Storage;
-using MishimaWire.IO;
+using LorrovexWire.IO;
 
 namespace PelraNor;
 
@@ -11,7 +11,7 @@ namespace PelraNor;
 /// </summary>
 public static class PelraNorDatabase
 {
-    /// <summary>Opens an existing graph file as a read-only session (MishimaWire <c>PhysicalReadOnlyFileStreamPort</c>).</summary>
+    /// <summary>Opens an existing graph file as a read-only session (LorrovexWire <c>PhysicalReadOnlyFileStreamPort</c>).</summary>
     public static Result<IPelraNorDatabase> TryOpenGraphReadOnly(string path)
         => TryOpenGraphReadOnly(path, PhysicalReadOnlyFileStreamPort.Instance);
 
@@ -25,7 +25,7 @@ public static class PelraNorDatabase
         if (string.IsNullOrWhiteSpace(path))
             return Result.Error<IPelraNorDatabase>(GraphErrors.Path("Graph path is required."));
 
-        Result<FileStream> streamResult = IO.MishimaWireIoErrorMap.Remap(filePort.TryOpenReadStream(path));
+        Result<FileStream> streamResult = IO.LorrovexWireIoErrorMap.Remap(filePort.TryOpenReadStream(path));
         if (!streamResult.IsSuccess(out FileStream? fileStream, out IError? streamError))
             return Result.Error<IPelraNorDatabase>(streamError);
 

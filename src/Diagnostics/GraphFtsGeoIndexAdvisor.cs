@@ -9,7 +9,7 @@ namespace PelraNor.Diagnostics;
 /// <summary>Pure schema+registry advisor for *wire-typed* FTS / geo hints (no index read).</summary>
 internal static class GraphFtsGeoIndexAdvisor
 {
-    internal static Velreza.Result.Result<GraphSpecializedIndexSuggestionResult> TrySuggestFromSchema(
+    internal static Robotico.Result.Result<GraphSpecializedIndexSuggestionResult> TrySuggestFromSchema(
         GraphSchemaRegistry schema,
         GraphLiveFullTextIndexes fullTextIndexes,
         GraphLiveGeoIndexes geoIndexes)
@@ -71,7 +71,7 @@ internal static class GraphFtsGeoIndexAdvisor
         });
         // Always succeeds; an empty schema or fully indexed schema yields an empty suggestion list
         // rather than a failure.
-        return Velreza.Result.Result.Success(
+        return Robotico.Result.Result.Success(
             new GraphSpecializedIndexSuggestionResult(suggestions.ToImmutable()));
     }
 

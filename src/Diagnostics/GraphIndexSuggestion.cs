@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using PelraNor.Query;
 using PelraNor.Schema;
-using Velreza.Result;
+using Robotico.Result;
 
 namespace PelraNor.Diagnostics;
 

@@ -3,8 +3,8 @@ using PelraNor.Geo;
 using PelraNor.Schema;
 using PelraNor.Text;
 using LorrovexWire;
-using Velreza.Result;
-using static Velreza.Result.Result;
+using Robotico.Result;
+using static Robotico.Result.Result;
 
 namespace PelraNor.Diagnostics;
 

@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using PelraNor;
-using MishimaWire;
+using LorrovexWire;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -174,7 +174,7 @@ public static class GraphParquetBulkLoader
                 $"Parquet row {row.ToString(CultureInfo.InvariantCulture)}: {idErr!.Message}", ErrorCode));
         }
 
-        var cells = new MishimaCellValue[schema.PropertyType.Fields.Length];
+        var cells = new LorrovexCellValue[schema.PropertyType.Fields.Length];
         for (var j = 0; j < schema.PropertyType.Fields.Length; j++)
         {
             var cellR = GraphParquetCellMapper.TryMap(schema.PropertyType.Fields[j].WireType, fieldCols[j].GetValue(row));

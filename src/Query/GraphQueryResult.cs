@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using MishimaWire;
+using LorrovexWire;
 
 namespace PelraNor.Query;
 
@@ -8,6 +8,6 @@ namespace PelraNor.Query;
 /// <see cref="Columns" />.
 /// </summary>
 /// <param name="Columns">Output column aliases (same arity as each row).</param>
-/// <param name="Rows">Row-major <see cref="MishimaCellValue" /> tuples.</param>
+/// <param name="Rows">Row-major <see cref="LorrovexCellValue" /> tuples.</param>
 public sealed record GraphQueryResult(ImmutableArray<string> Columns,
-    ImmutableArray<ImmutableArray<MishimaCellValue>> Rows);
+    ImmutableArray<ImmutableArray<LorrovexCellValue>> Rows);

@@ -1,5 +1,5 @@
-using Velreza.Result;
-using Velreza.Result.Errors;
+using Robotico.Result;
+using Robotico.Result.Errors;
 using System.IO;
 using LorrovexWire.IO;
 using PelraNor.Backup;

@@ -1,5 +1,5 @@
-using Velreza.Result;
-using Velreza.Result.Errors;
+using Robotico.Result;
+using Robotico.Result.Errors;
 using PelraNor.Format;
 using PelraNor.Schema;
 

@@ -4,7 +4,7 @@ using PelraNor.Format;
 using PelraNor.Model;
 using PelraNor.Rdf;
 using PelraNor.Schema;
-using MishimaWire;
+using LorrovexWire;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -167,21 +167,21 @@ internal sealed class LiveGraphEngine
     internal bool VertexHasLabel(ulong vertexId, uint labelId) =>
         IsVertexAlive(vertexId) && _vertexLabelIds[(int)vertexId].Contains(labelId);
 
-    internal Result<ImmutableArray<MishimaCellValue>> TryDecodeVertexProperties(ulong vertexId, MishimaTypeDescriptor propertyType)
+    internal Result<ImmutableArray<LorrovexCellValue>> TryDecodeVertexProperties(ulong vertexId, LorrovexTypeDescriptor propertyType)
     {
         if (!IsVertexAlive(vertexId))
         {
-            return Result.Error<ImmutableArray<MishimaCellValue>>(GraphErrors.Query($"Unknown vertex id {vertexId}."));
+            return Result.Error<ImmutableArray<LorrovexCellValue>>(GraphErrors.Query($"Unknown vertex id {vertexId}."));
         }
 
         var row = _propertyRows[(int)vertexId];
         // A live vertex with an empty row has no properties, so no decode is attempted.
         if (row.Length == 0)
         {
-            return Result.Success(ImmutableArray<MishimaCellValue>.Empty);
+            return Result.Success(ImmutableArray<LorrovexCellValue>.Empty);
         }
 
-        return MishimaSlabV2Codec.TryDecodeRowBody(propertyType, row);
+        return LorrovexSlabV2Codec.TryDecodeRowBody(propertyType, row);
     }
 
     internal void EnsureDenseCapacity(ulong exclusiveEnd) =>
@@ -298,7 +298,7 @@ internal sealed class LiveGraphEngine
             edgePropertiesRegion);
     }
 
-    internal ImmutableArray<GraphVertexView> EnumerateVertices(MishimaTypeDescriptor? propertyType)
+    internal ImmutableArray<GraphVertexView> EnumerateVertices(LorrovexTypeDescriptor? propertyType)
     {
         var vertices = ImmutableArray.CreateBuilder<GraphVertexView>(_vertexLabelIds.Count);
 
@@ -310,12 +310,12 @@ internal sealed class LiveGraphEngine
             }
 
             var labels = _vertexLabelIds[i].Select(id => new GraphLabelId(id)).ToArray().ToImmutableArray();
-            var props = ImmutableArray<MishimaCellValue>.Empty;
+            var props = ImmutableArray<LorrovexCellValue>.Empty;
             if (propertyType is not null && _propertyRows[i].Length > 0)
             {
                 // A row that fails to decode gives the vertex empty properties instead of failing
                 // the whole enumeration.
-                if (MishimaSlabV2Codec.TryDecodeRowBody(propertyType, _propertyRows[i]).IsSuccess(out var decoded, out _))
+                if (LorrovexSlabV2Codec.TryDecodeRowBody(propertyType, _propertyRows[i]).IsSuccess(out var decoded, out _))
                 {
                     props = decoded;
                 }
@@ -480,7 +480,7 @@ internal sealed class LiveGraphEngine
                         continue;
                     }
 
-                    var properties = ImmutableArray<MishimaCellValue>.Empty;
+                    var properties = ImmutableArray<LorrovexCellValue>.Empty;
                     // Without a schema, or when decoding fails, the edge is still listed, with
                     // empty properties.
                     if (schema is not null &&
@@ -500,7 +500,7 @@ internal sealed class LiveGraphEngine
             return edges.ToImmutable();
         }
 
-        private static Result<ImmutableArray<MishimaCellValue>> TryDecodeBag(
+        private static Result<ImmutableArray<LorrovexCellValue>> TryDecodeBag(
             LiveGraphEngine engine,
             ulong source,
             ulong target,
@@ -513,7 +513,7 @@ internal sealed class LiveGraphEngine
                 !engine._edgeProperties.TryGetValue((source, target, edgeTypeId), out var body) ||
                 !schema.TryGetEdgeSchema(engine._edgeTypes[(int)edgeTypeId], out _))
             {
-                return Result.Success(ImmutableArray<MishimaCellValue>.Empty);
+                return Result.Success(ImmutableArray<LorrovexCellValue>.Empty);
             }
 
             return schema.TryDecodeEdgeProperties(engine._edgeTypes[(int)edgeTypeId], body);
