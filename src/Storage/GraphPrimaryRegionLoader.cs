@@ -134,6 +134,6 @@ internal static class GraphPrimaryRegionLoader
                 GraphErrors.Format(regionName + " region outside primary file."));
         }
 
-        return Result.Success(primary.AsMemory(offsetInt, lengthInt));
+        return Result.Success<ReadOnlyMemory<byte>>(primary.AsMemory(offsetInt, lengthInt));
     }
 }

@@ -64,33 +64,33 @@ internal static class GraphTxnUniqueValidator
                 case GraphWalPayloadKind.DeleteVertex:
                     if (!GraphWalPayloadCodec.TryReadDeleteVertex(payload).IsSuccess(out var dReply, out var dErr))
                         return Result.Error(dErr!);
-                    deleted.Add(dReply.NodeId);
+                    deleted.Add(dReply.vertexId);
                     // A later delete drops the pending row, so a vertex created and deleted in one
                     // transaction never takes part in any unique check.
-                    upserts.Remove(dReply.NodeId);
+                    upserts.Remove(dReply.vertexId);
                     break;
 
                 case GraphWalPayloadKind.UpsertVertex:
                     if (!GraphWalPayloadCodec.TryReadUpsertVertex(payload).IsSuccess(out var uReply, out var uErr))
                         return Result.Error(uErr!);
                     // Upsert ruší dřívější delete; upsert bez labelů je tombstone.
-                    deleted.Remove(uReply.NodeId);
-                    if (uReply.LabelIds.Length == 0)
+                    deleted.Remove(uReply.vertexId);
+                    if (uReply.labels.Length == 0)
                     {
-                        deleted.Add(uReply.NodeId);
-                        upserts.Remove(uReply.NodeId);
+                        deleted.Add(uReply.vertexId);
+                        upserts.Remove(uReply.vertexId);
                         break;
                     }
 
                     // Only the first label decides which schema and unique indexes apply to the
                     // vertex, so any further labels on the same upsert are never checked.
-                    var uLabel = engine.Labels[(int)uReply.LabelIds[0]];
+                    var uLabel = engine.Labels[(int)uReply.labels[0]];
                     // A label with no schema leaves any earlier upsert of this node in the
                     // overlay, so an older row can still be checked.
                     if (!schema.TryGetLabelSchema(uLabel, out var uLs) || uLs == null) continue;
-                    if (!LorrovexSlabV2Codec.TryDecodeRowBody(uLs.PropertyType, uReply.Body).IsSuccess(out var row, out var rowErr))
+                    if (!LorrovexSlabV2Codec.TryDecodeRowBody(uLs.PropertyType, uReply.propertyPayload).IsSuccess(out var row, out var rowErr))
                         return Result.Error(rowErr!);
-                    upserts[uReply.NodeId] = (uLabel, row);
+                    upserts[uReply.vertexId] = (uLabel, row);
                     break;
             }
         }

@@ -1,0 +1,1 @@
+global using GraphPreparedTxnMutationFrame = (PelraNor.Wal.GraphWalPayloadKind Kind, byte[] Payload);
