@@ -331,7 +331,7 @@ internal sealed class GraphLiveSecondaryIndexes
 		/// clones is harmless.
 		/// </summary>
 		private ImmutableDictionary<ulong, ImmutableArray<LorrovexCellValue>> _vertices =
-			ImmutableDictionary.CreateRangeWithOverwrite<ulong, ImmutableArray<LorrovexCellValue>>(default);
+			ImmutableDictionary<ulong, ImmutableArray<LorrovexCellValue>>.Empty;
 
 		private readonly Dictionary<GraphIndexDescriptor, ImmutableDictionary<ImmutableArray<LorrovexCellValue>, ulong>> _uniqueMaps = new();
 		private bool _shared;
