@@ -502,7 +502,7 @@ internal sealed class GraphLiveVectorIndexes
             {
                 // HNSW is patched per changed vertex; IVF has no incremental path here and is
                 // rebuilt in full.
-                if (state.Hnsw != null)
+                if (state.Hnsw != null && state.Pq == null)
                     state.MaintainHnsw(vertexIds);
                 else
                     state.RebuildAnnStructures();

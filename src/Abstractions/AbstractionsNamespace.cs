@@ -1,0 +1,2 @@
+// The algorithm files import this namespace; it holds no types.
+namespace PelraNor.Abstractions;
