@@ -68,6 +68,7 @@ internal static class GraphLiveLocalCommitApply
         // This is set only after the apply and the index upkeep succeed, so an error above leaves
         // the previous id in place.
         lastCommittedTxnId = txnId;
+        Diagnostics.GraphEngineMeters.Mutations.Add(1);
         if (peer is not null)
         {
             foreach (var (part, commitRaft) in dualWrites)
