@@ -33,6 +33,50 @@ internal static class GraphJsonCellParser
     }
 
     /// <summary>
+    /// Converts one JSON value into a cell of the given wire type. Numeric and boolean types take a
+    /// JSON number or a numeric string; wide integers keep every digit; other types go through the
+    /// bulk-import text codec.
+    /// </summary>
+    internal static Result<LorrovexCellValue> TryParse(LorrovexWireType wire, JsonElement element)
+    {
+        if (element.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined)
+        {
+            return Result.Error<LorrovexCellValue>(new SimpleError($"JSON null is not a value for wire type '{wire}'.", ErrorCode));
+        }
+
+        try
+        {
+            return wire switch
+            {
+                LorrovexWireType.Int32 => Result.Success(LorrovexCellValue.Int32(ReadInt32(element))),
+                LorrovexWireType.Int64 => Result.Success(LorrovexCellValue.Int64(ReadInt64(element))),
+                LorrovexWireType.UInt32 => Result.Success(LorrovexCellValue.UInt32(ReadUInt32(element))),
+                LorrovexWireType.UInt64 => Result.Success(LorrovexCellValue.UInt64(ReadUInt64(element))),
+                LorrovexWireType.Int16 => Result.Success(LorrovexCellValue.Int16(ReadInt16(element))),
+                LorrovexWireType.UInt16 => Result.Success(LorrovexCellValue.UInt16(ReadUInt16(element))),
+                LorrovexWireType.Byte => Result.Success(LorrovexCellValue.Byte(ReadByte(element))),
+                LorrovexWireType.SByte => Result.Success(LorrovexCellValue.SByte(ReadSByte(element))),
+                LorrovexWireType.Boolean => Result.Success(LorrovexCellValue.Boolean(ReadBoolean(element))),
+                LorrovexWireType.Double => Result.Success(LorrovexCellValue.Double(ReadDouble(element))),
+                LorrovexWireType.Single => Result.Success(LorrovexCellValue.Single(ReadSingle(element))),
+                LorrovexWireType.Decimal => Result.Success(LorrovexCellValue.Decimal(ReadDecimal(element))),
+                LorrovexWireType.Half => Result.Success(LorrovexCellValue.Half(ReadHalf(element))),
+                LorrovexWireType.Utf8String => Result.Success(LorrovexCellValue.Utf8String(ReadString(element))),
+                LorrovexWireType.JsonUtf8 => Result.Success(LorrovexCellValue.JsonUtf8(ReadJsonUtf8(element))),
+                LorrovexWireType.Int128 or LorrovexWireType.UInt128 or LorrovexWireType.BigInteger =>
+                    Ingest.GraphIngestTextCellCodec.TryParse(wire, ReadWideIntegerText(element), ErrorCode),
+                _ => Ingest.GraphIngestTextCellCodec.TryParse(wire, ReadString(element), ErrorCode)
+            };
+        }
+        catch (Exception exception) when (exception is FormatException or OverflowException or ArgumentException or InvalidOperationException)
+        {
+            return Result.Error<LorrovexCellValue>(new SimpleError(
+                $"Invalid JSON value for wire type '{wire}': {exception.Message}",
+                ErrorCode));
+        }
+    }
+
+    /// <summary>
     /// A JSON string yields its unquoted text, and any other kind yields its raw JSON text, so true
     /// yields "true".
     /// </summary>
