@@ -145,4 +145,12 @@ public class LiveDatabaseTests
         Assert.True(maintenance.TryCheckpoint().IsSuccess());
         Assert.Equal("0:Ann", Names(Ok(Ok(PelraNorDatabase.TryOpenGraphReadOnly(live.Path)).TryEnumerateVertices(LiveDb.PersonType))));
     }
+
+    [Fact]
+    public void A_label_schema_without_indexes_commits_rows()
+    {
+        using var live = new LiveDb(labelSchemas: [new Schema.GraphLabelPropertySchema("Person", LiveDb.PersonType)]);
+        live.Seed();
+        Assert.Equal("0:Ann,1:Bob", Names(Ok(live.Db.TryEnumerateVertices(LiveDb.PersonType))));
+    }
 }
