@@ -269,10 +269,6 @@ public readonly struct LorrovexCellValue : IEquatable<LorrovexCellValue>
         return hash.ToHashCode();
     }
 
-    public static bool operator ==(LorrovexCellValue left, LorrovexCellValue right) => left.Equals(right);
-
-    public static bool operator !=(LorrovexCellValue left, LorrovexCellValue right) => !left.Equals(right);
-
     /// <summary>The value as invariant-culture text; <c>"null"</c> for a null cell.</summary>
     public override string ToString()
     {
