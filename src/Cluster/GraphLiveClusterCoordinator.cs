@@ -208,10 +208,7 @@ internal sealed class GraphLiveClusterCoordinator
     private static byte[] EncodeState(GraphRaftClusterState state)
     {
         var writer = new GraphBinaryWriter();
-        writer.WriteRaw(StateMagic);
-        writer.WriteUInt16(StateVersion);
-        writer.WriteUInt16(0);
-        writer.WriteUInt32((uint)state.Partitions.Count);
+        writer.WriteFileHeader(StateMagic, StateVersion, state.Partitions.Count);
         foreach (var partition in state.Partitions.Values.OrderBy(p => p.PartitionId.Value))
         {
             var voters = partition.Voters.IsDefault ? [] : partition.Voters;
@@ -231,14 +228,8 @@ internal sealed class GraphLiveClusterCoordinator
     private static Result<GraphRaftClusterState> TryDecodeState(byte[] bytes)
     {
         var error = Result.Error<GraphRaftClusterState>(GraphErrors.Format("Raft state file is malformed."));
-        if (bytes.Length < 4 || !bytes.AsSpan(0, 4).SequenceEqual(StateMagic))
-        {
-            return error;
-        }
-
-        var reader = new GraphBinaryReader(bytes.AsSpan(4));
-        if (!reader.TryReadUInt16(out var version) || version != StateVersion || !reader.TryReadUInt16(out _) ||
-            !reader.TryReadCount(20, out var count))
+        var reader = new GraphBinaryReader(bytes);
+        if (!reader.TryReadFileHeader(StateMagic, StateVersion, 20, out var count))
         {
             return error;
         }

@@ -138,6 +138,22 @@ internal ref struct GraphBinaryReader
         return true;
     }
 
+    /// <summary>
+    /// Reads the header <see cref="GraphBinaryWriter.WriteFileHeader"/> writes; false when the magic
+    /// or version differ or the count does not fit the bytes left.
+    /// </summary>
+    internal bool TryReadFileHeader(ReadOnlySpan<byte> magic, ushort version, int minBytesPerItem, out int count)
+    {
+        count = 0;
+        if (Remaining < magic.Length || !_source.Slice(_position, magic.Length).SequenceEqual(magic))
+        {
+            return false;
+        }
+
+        _position += magic.Length;
+        return TryReadUInt16(out var actual) && actual == version && TryReadUInt16(out _) && TryReadCount(minBytesPerItem, out count);
+    }
+
     private bool TryReadLengthPrefixed(out ReadOnlySpan<byte> bytes)
     {
         bytes = default;

@@ -47,5 +47,14 @@ internal sealed class GraphBinaryWriter
 
     internal void WriteRaw(ReadOnlySpan<byte> value) => _stream.Write(value);
 
+    /// <summary>A sidecar file header: 4-byte magic, u16 version, u16 0, u32 item count.</summary>
+    internal void WriteFileHeader(ReadOnlySpan<byte> magic, ushort version, int count)
+    {
+        WriteRaw(magic);
+        WriteUInt16(version);
+        WriteUInt16(0);
+        WriteUInt32((uint)count);
+    }
+
     internal byte[] ToArray() => _stream.ToArray();
 }

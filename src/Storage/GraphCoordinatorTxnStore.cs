@@ -84,10 +84,7 @@ internal sealed class GraphCoordinatorTxnStore
     private Result Commit(ImmutableSortedDictionary<ulong, GraphCoordinatorCommitDecision> next)
     {
         var writer = new GraphBinaryWriter();
-        writer.WriteRaw(Magic);
-        writer.WriteUInt16(Version);
-        writer.WriteUInt16(0);
-        writer.WriteUInt32((uint)next.Count);
+        writer.WriteFileHeader(Magic, Version, next.Count);
         foreach (var decision in next.Values)
         {
             if (!GraphRaftCommandCodec.TryEncodeFrames(decision.LocalFrames).IsSuccess(out var frameList, out var encodeError))
@@ -119,14 +116,8 @@ internal sealed class GraphCoordinatorTxnStore
     private static bool TryDecode(byte[] bytes, out ImmutableSortedDictionary<ulong, GraphCoordinatorCommitDecision> decisions)
     {
         decisions = ImmutableSortedDictionary<ulong, GraphCoordinatorCommitDecision>.Empty;
-        if (bytes.Length < 4 || !bytes.AsSpan(0, 4).SequenceEqual(Magic))
-        {
-            return false;
-        }
-
-        var reader = new GraphBinaryReader(bytes.AsSpan(4));
-        if (!reader.TryReadUInt16(out var version) || version != Version || !reader.TryReadUInt16(out _) ||
-            !reader.TryReadCount(16, out var count))
+        var reader = new GraphBinaryReader(bytes);
+        if (!reader.TryReadFileHeader(Magic, Version, 16, out var count))
         {
             return false;
         }

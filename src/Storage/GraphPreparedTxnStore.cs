@@ -126,10 +126,7 @@ internal sealed class GraphPreparedTxnStore
     private Result TryWrite(List<GraphTxnPrepareRequest> branches)
     {
         var writer = new GraphBinaryWriter();
-        writer.WriteRaw(Magic);
-        writer.WriteUInt16(Version);
-        writer.WriteUInt16(0);
-        writer.WriteUInt32((uint)branches.Count);
+        writer.WriteFileHeader(Magic, Version, branches.Count);
         foreach (var branch in branches)
         {
             var frames = branch.Frames.IsDefault ? [] : branch.Frames;
@@ -160,17 +157,9 @@ internal sealed class GraphPreparedTxnStore
         branches = [];
         message = string.Empty;
         var reader = new GraphBinaryReader(bytes);
-        if (bytes.Length < 4 || !bytes.AsSpan(0, 4).SequenceEqual(Magic))
+        if (!reader.TryReadFileHeader(Magic, Version, 20, out var count))
         {
-            message = "bad magic";
-            return false;
-        }
-
-        reader.TryReadUInt32(out _);
-        if (!reader.TryReadUInt16(out var version) || version != Version || !reader.TryReadUInt16(out _) ||
-            !reader.TryReadCount(20, out var count))
-        {
-            message = "bad version or count";
+            message = "bad magic, version or count";
             return false;
         }
 
