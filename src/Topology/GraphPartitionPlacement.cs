@@ -13,16 +13,13 @@ public static class GraphPartitionPlacement
     public static Result<GraphPartitionId> TryResolve(GraphPartitionMap map, ulong vertexId)
     {
         ArgumentNullException.ThrowIfNull(map);
-        return Result.Success(new GraphPartitionId((uint)(vertexId % (ulong)map.PartitionCount)));
+        return Result.Success(Place(map, vertexId));
     }
 
     public static Result<GraphEdgePartitionPlacement> TryResolveEdge(GraphPartitionMap map, ulong sourceVertexId, ulong targetVertexId)
     {
         ArgumentNullException.ThrowIfNull(map);
-        var partitionCount = (ulong)map.PartitionCount;
-        return Result.Success(new GraphEdgePartitionPlacement(
-            new GraphPartitionId((uint)(sourceVertexId % partitionCount)),
-            new GraphPartitionId((uint)(targetVertexId % partitionCount))));
+        return Result.Success(new GraphEdgePartitionPlacement(Place(map, sourceVertexId), Place(map, targetVertexId)));
     }
 
     public static bool IsEffectiveLocalLeader(GraphPartitionMap map, GraphPartitionId partitionId, GraphRaftClusterState? raft) =>
@@ -31,7 +28,7 @@ public static class GraphPartitionPlacement
     public static Result TryRequireLocalLeader(GraphPartitionMap map, ulong vertexId, GraphRaftClusterState? raft)
     {
         ArgumentNullException.ThrowIfNull(map);
-        return RequireLocal(map, new GraphPartitionId((uint)(vertexId % (ulong)map.PartitionCount)), raft);
+        return RequireLocal(map, Place(map, vertexId), raft);
     }
 
     public static Result TryRequireLocalLeadersForEdge(GraphPartitionMap map, ulong sourceVertexId, ulong targetVertexId, GraphRaftClusterState? raft)
@@ -65,6 +62,9 @@ public static class GraphPartitionPlacement
         leader = default;
         return false;
     }
+
+    private static GraphPartitionId Place(GraphPartitionMap map, ulong vertexId) =>
+        new((uint)(vertexId % (ulong)map.PartitionCount));
 
     private static Result RequireLocal(GraphPartitionMap map, GraphPartitionId partition, GraphRaftClusterState? raft)
     {
