@@ -190,11 +190,9 @@ public static class PelraNorLiveDatabaseAdminExtensions
             if (idle.IsError(out var e0)) return Result.Error(e0!);
             var build = GraphSchemaMigration.TryBuildMigratedRegistry(db.Schema, db.Peers.Engine.Labels, targetSchemas);
             if (!build.IsSuccess(out var migrated, out var err)) return Result.Error(err!);
-            // The migrated schema is installed before the index checks. If a later step fails, the
-            // new schema stays in place even though the call returns an error.
-            db.SetSchema(migrated);
             var ensure = db.Peers.Indexes.TryEnsureWritable(migrated);
             if (ensure.IsError(out var e2)) return Result.Error(e2!);
+            db.SetSchema(migrated);
             // Secondary indexes are rebuilt against the migrated schema so their entries follow
             // the new property rules before the root is published.
             db.Peers.Indexes.Secondary.Rebuild(db.Peers.Engine, migrated);

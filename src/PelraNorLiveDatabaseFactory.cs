@@ -74,6 +74,7 @@ public static class PelraNorLiveDatabaseFactory
         var walPath = options.ResolveWalPath();
         var preparedPath = GraphPreparedTxnStore.ResolvePath(options.DatabaseFilePath);
         var coordinatorPath = GraphCoordinatorTxnStore.ResolvePath(options.DatabaseFilePath);
+        options.SlowQueryLog.Validate();
 
         try
         {
@@ -92,9 +93,6 @@ public static class PelraNorLiveDatabaseFactory
             return Result.Error<PelraNorLiveDatabase>(GraphErrors.Io(ex.Message));
         }
 
-        // Validation runs after the files are written, so invalid slow-query settings can leave a
-        // created store on disk that was never opened.
-        options.SlowQueryLog.Validate();
         var openOptions = new PelraNorLiveOpenOptions(
             options.DatabaseFilePath,
             walPath,

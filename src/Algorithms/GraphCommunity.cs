@@ -157,9 +157,7 @@ internal static class GraphCommunity
     }
 
     List<ulong> labelOrder = groups.Keys.ToList();
-    // Sorts by label, not by smallest member; a label is some member's original id that may not be
-    // the group's minimum.
-    labelOrder.Sort();
+    labelOrder.Sort((a, b) => groups[a][0].Value.CompareTo(groups[b][0].Value));
     ImmutableArray<ImmutableArray<GraphVertexId>>.Builder communities =
       ImmutableArray.CreateBuilder<ImmutableArray<GraphVertexId>>(labelOrder.Count);
     foreach (ulong label in labelOrder)

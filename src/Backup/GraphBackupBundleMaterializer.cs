@@ -51,19 +51,17 @@ internal static class GraphBackupBundleMaterializer
             if (!files.FileExists(primaryPath) || !files.FileExists(walPath))
                 return Result.Error(GraphErrors.Restore("Backup bundle is missing primary or WAL."));
 
+            string? preparedTxnSource = string.IsNullOrWhiteSpace(manifest.PreparedTxnRelativePath)
+                ? null
+                : GraphBackupPaths.Combine(backupRootPath, manifest.PreparedTxnRelativePath);
+            if (preparedTxnSource is not null && !files.FileExists(preparedTxnSource))
+                return Result.Error(GraphErrors.Restore("Backup bundle is missing prepared-txn sidecar."));
+
             files.WriteAllBytesAtomic(databaseFilePath, files.ReadAllBytes(primaryPath));
             files.WriteAllBytesAtomic(destWalPath, files.ReadAllBytes(walPath));
 
-            // A missing sidecar is only detected after primary and WAL are already written, so
-            // this error leaves a partial restore behind.
-            if (!string.IsNullOrWhiteSpace(manifest.PreparedTxnRelativePath))
-            {
-                string preparedTxnSource = GraphBackupPaths.Combine(backupRootPath, manifest.PreparedTxnRelativePath);
-                if (!files.FileExists(preparedTxnSource))
-                    return Result.Error(GraphErrors.Restore("Backup bundle is missing prepared-txn sidecar."));
-
+            if (preparedTxnSource is not null)
                 files.WriteAllBytesAtomic(preparedTxnPath, files.ReadAllBytes(preparedTxnSource));
-            }
 
             return Result.Success();
         }

@@ -292,10 +292,10 @@ internal static class GraphLiveTxnStagingOps
             return Result.Success();
         }
 
-        // Works on a copy of the vertex count plus a set of deleted ids, so the preview tracks the
-        // batch's effects in order without touching the engine.
+        // Works on a copy of the vertex count plus each id's liveness as the batch sets it, so the
+        // preview tracks the batch's effects in order without touching the engine.
         var vertexCount = engine.VertexCount;
-        var deletedIds = new HashSet<ulong>();
+        var aliveIds = new Dictionary<ulong, bool>();
         foreach (var (kind, payload) in localFrames)
         {
             // Each frame is previewed against the effects of the frames before it, so a later
@@ -305,7 +305,7 @@ internal static class GraphLiveTxnStagingOps
                 kind,
                 payload,
                 ref vertexCount,
-                deletedIds);
+                aliveIds);
             if (previewResult.IsError(out var previewError))
             {
                 return Result.Error(previewError);

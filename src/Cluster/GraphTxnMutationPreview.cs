@@ -14,28 +14,28 @@ namespace PelraNor.Cluster;
 internal static class GraphTxnMutationPreview
 {
     /// <summary>
-    /// pendingVertexCount and pendingDeletes carry state from frame to frame; the caller must start
-    /// them from the engine's vertex count and an empty set and pass them through the whole batch
-    /// in order.
+    /// pendingVertexCount and pendingAlive carry state from frame to frame; the caller must start
+    /// them from the engine's vertex count and an empty map and pass them through the whole batch
+    /// in order. pendingAlive holds each id's liveness as the batch's frames set it.
     /// </summary>
     internal static Result TryPreview(
         LiveGraphEngine engine,
         GraphWalPayloadKind kind,
         byte[] payload,
         ref int pendingVertexCount,
-        HashSet<ulong> pendingDeletes)
+        Dictionary<ulong, bool> pendingAlive)
     {
         ArgumentNullException.ThrowIfNull(engine);
         ArgumentNullException.ThrowIfNull(payload);
 
         if (kind == GraphWalPayloadKind.UpsertVertex)
-            return PreviewUpsertVertex(engine, payload, ref pendingVertexCount, pendingDeletes);
+            return PreviewUpsertVertex(engine, payload, ref pendingVertexCount, pendingAlive);
         if (kind == GraphWalPayloadKind.UpsertEdge)
-            return PreviewUpsertEdge(engine, payload, pendingVertexCount, pendingDeletes);
+            return PreviewUpsertEdge(engine, payload, pendingVertexCount, pendingAlive);
         if (kind == GraphWalPayloadKind.UpsertEdgeCells)
-            return PreviewUpsertEdgeCells(engine, payload, pendingVertexCount, pendingDeletes);
+            return PreviewUpsertEdgeCells(engine, payload, pendingVertexCount, pendingAlive);
         if (kind == GraphWalPayloadKind.DeleteVertex)
-            return PreviewDeleteVertex(payload, pendingVertexCount, pendingDeletes);
+            return PreviewDeleteVertex(payload, pendingVertexCount, pendingAlive);
         if (kind == GraphWalPayloadKind.DeleteEdge)
             return PreviewDeleteEdge(payload, pendingVertexCount);
 
@@ -46,7 +46,7 @@ internal static class GraphTxnMutationPreview
         LiveGraphEngine engine,
         byte[] payload,
         ref int pendingVertexCount,
-        HashSet<ulong> pendingDeletes)
+        Dictionary<ulong, bool> pendingAlive)
     {
         var parsed = GraphWalPayloadCodec.TryReadUpsertVertex(payload);
         if (!parsed.IsSuccess(out var fields, out var parseError))
@@ -69,10 +69,7 @@ internal static class GraphTxnMutationPreview
 
         // An upsert with no labels is treated as a delete for later edge checks, and one with
         // labels revives the vertex.
-        if (fields.labels.Length == 0)
-            pendingDeletes.Add(fields.vertexId);
-        else
-            pendingDeletes.Remove(fields.vertexId);
+        pendingAlive[fields.vertexId] = fields.labels.Length > 0;
 
         return Result.Success();
     }
@@ -81,29 +78,29 @@ internal static class GraphTxnMutationPreview
         LiveGraphEngine engine,
         byte[] payload,
         int pendingVertexCount,
-        HashSet<ulong> pendingDeletes)
+        Dictionary<ulong, bool> pendingAlive)
     {
         var parsed = GraphWalPayloadCodec.TryReadUpsertEdge(payload);
         if (!parsed.IsSuccess(out var fields, out var parseError))
             return Result.Error(parseError);
 
-        return ValidateEdgeEndpoints(engine, fields.source, fields.target, fields.edgeTypeId, pendingVertexCount, pendingDeletes);
+        return ValidateEdgeEndpoints(engine, fields.source, fields.target, fields.edgeTypeId, pendingVertexCount, pendingAlive);
     }
 
     private static Result PreviewUpsertEdgeCells(
         LiveGraphEngine engine,
         byte[] payload,
         int pendingVertexCount,
-        HashSet<ulong> pendingDeletes)
+        Dictionary<ulong, bool> pendingAlive)
     {
         var parsed = GraphWalPayloadCodec.TryReadUpsertEdgeCells(payload);
         if (!parsed.IsSuccess(out var fields, out var parseError))
             return Result.Error(parseError);
 
-        return ValidateEdgeEndpoints(engine, fields.source, fields.target, fields.edgeTypeId, pendingVertexCount, pendingDeletes);
+        return ValidateEdgeEndpoints(engine, fields.source, fields.target, fields.edgeTypeId, pendingVertexCount, pendingAlive);
     }
 
-    private static Result PreviewDeleteVertex(byte[] payload, int pendingVertexCount, HashSet<ulong> pendingDeletes)
+    private static Result PreviewDeleteVertex(byte[] payload, int pendingVertexCount, Dictionary<ulong, bool> pendingAlive)
     {
         var parsed = GraphWalPayloadCodec.TryReadDeleteVertex(payload);
         if (!parsed.IsSuccess(out var fields, out var parseError))
@@ -114,7 +111,7 @@ internal static class GraphTxnMutationPreview
         if (fields.vertexId >= (ulong)pendingVertexCount)
             return Result.Error(GraphErrors.Txn($"Unknown vertex id {fields.vertexId}."));
 
-        pendingDeletes.Add(fields.vertexId);
+        pendingAlive[fields.vertexId] = false;
         return Result.Success();
     }
 
@@ -138,7 +135,7 @@ internal static class GraphTxnMutationPreview
         ulong target,
         uint edgeTypeId,
         int pendingVertexCount,
-        HashSet<ulong> pendingDeletes)
+        Dictionary<ulong, bool> pendingAlive)
     {
         if (source >= (ulong)pendingVertexCount || target >= (ulong)pendingVertexCount)
             return Result.Error(GraphErrors.Txn("Edge endpoint out of range."));
@@ -146,8 +143,8 @@ internal static class GraphTxnMutationPreview
         if (edgeTypeId >= engine.EdgeTypes.Count)
             return Result.Error(GraphErrors.Txn($"Unknown edge type id {edgeTypeId}."));
 
-        if (!IsPendingAlive(engine, source, pendingVertexCount, pendingDeletes)
-            || !IsPendingAlive(engine, target, pendingVertexCount, pendingDeletes))
+        if (!IsPendingAlive(engine, source, pendingVertexCount, pendingAlive)
+            || !IsPendingAlive(engine, target, pendingVertexCount, pendingAlive))
         {
             return Result.Error(GraphErrors.Txn("Edge endpoint vertex is deleted."));
         }
@@ -172,19 +169,19 @@ internal static class GraphTxnMutationPreview
     }
 
     /// <summary>
-    /// Decides liveness as seen after the earlier frames: a pending delete wins, and ids past the
-    /// engine's count are live because they were created in this batch.
+    /// Decides liveness as seen after the earlier frames: what the batch set for the id wins, and
+    /// ids past the engine's count are live because they were created in this batch.
     /// </summary>
     private static bool IsPendingAlive(
         LiveGraphEngine engine,
         ulong vertexId,
         int pendingVertexCount,
-        HashSet<ulong> pendingDeletes)
+        Dictionary<ulong, bool> pendingAlive)
     {
         if (vertexId >= (ulong)pendingVertexCount)
             return false;
-        if (pendingDeletes.Contains(vertexId))
-            return false;
+        if (pendingAlive.TryGetValue(vertexId, out var alive))
+            return alive;
         if (vertexId >= (ulong)engine.VertexCount)
             return true;
         return engine.IsVertexAlive(vertexId);

@@ -69,10 +69,10 @@ internal sealed class GraphTxnParticipantHost
             return Result.Success(new GraphTxnPrepareResponse(false, padError!.Code ?? "MGR_TXN_COORD"));
 
         var pendingVertexCount = engine.VertexCount;
-        var pendingDeletes = new HashSet<ulong>();
+        var pendingAlive = new Dictionary<ulong, bool>();
         foreach (var (kind, payload) in frames)
         {
-            var preview = GraphTxnMutationPreview.TryPreview(engine, kind, payload, ref pendingVertexCount, pendingDeletes);
+            var preview = GraphTxnMutationPreview.TryPreview(engine, kind, payload, ref pendingVertexCount, pendingAlive);
             if (preview.IsError(out var prepError))
                 return Result.Success(new GraphTxnPrepareResponse(false, prepError!.Code ?? "MGR_TXN_COORD"));
         }

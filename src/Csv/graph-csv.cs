@@ -188,9 +188,7 @@ public static class GraphCsvBulkLoader
         if (!rows.IsSuccess(out var grid, out var rowsErr))
             return Result.Error<GraphCsvLoadStats>(rowsErr);
 
-        // A header-only file passes this check and commits an empty transaction that loads zero
-        // rows.
-        if (grid.Count == 0)
+        if (grid.Count <= 1)
             return Result.Error<GraphCsvLoadStats>(GraphErrors.Csv("CSV contains no data rows."));
 
         var mapped = TryMapVertexColumns(grid, options, schema);
@@ -220,11 +218,13 @@ public static class GraphCsvBulkLoader
             rowsLoaded++;
         }
 
-        // The transaction is not aborted here if the commit fails. The commit error is returned as
-        // it is.
+        // A failed commit aborts the transaction, and the commit error is returned as it is.
         var commit = database.TryCommitTxn(txnId);
         if (commit.IsError(out var commitErr))
+        {
+            database.TryAbortTxn(txnId);
             return Result.Error<GraphCsvLoadStats>(commitErr);
+        }
 
         return Result.Success(new GraphCsvLoadStats(rowsLoaded, txnId));
     }
@@ -243,7 +243,7 @@ public static class GraphCsvBulkLoader
         if (!rows.IsSuccess(out var grid, out var rowsErr))
             return Result.Error<GraphCsvLoadStats>(rowsErr);
 
-        if (grid.Count == 0)
+        if (grid.Count <= 1)
             return Result.Error<GraphCsvLoadStats>(GraphErrors.Csv("CSV contains no data rows."));
 
         var mapped = TryMapEdgeColumns(grid, options);
@@ -270,7 +270,10 @@ public static class GraphCsvBulkLoader
 
         var commit = database.TryCommitTxn(txnId);
         if (commit.IsError(out var commitErr))
+        {
+            database.TryAbortTxn(txnId);
             return Result.Error<GraphCsvLoadStats>(commitErr);
+        }
 
         return Result.Success(new GraphCsvLoadStats(rowsLoaded, txnId));
     }

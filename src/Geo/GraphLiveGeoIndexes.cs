@@ -412,10 +412,11 @@ internal sealed class GraphLiveGeoIndexes
 		{
 			ArgumentNullException.ThrowIfNull(host);
 
-			if (IsPrecisePredicate(predicate))
+			if (IsPrecisePredicate(predicate) && IsValidEnvelope(queryBbox))
 			{
-				// A bbox query with a precise predicate is turned into a rectangle polygon so
-				// exact NTS predicates can run against it.
+				// A valid bbox query with a precise predicate is turned into a rectangle polygon so
+				// exact NTS predicates can run against it; an invalid box reaches the bbox path's
+				// checks and their error.
 				Geometry queryGeometry = EnvelopeToPolygon(queryBbox);
 				return TrySearchPrecise(host, labelName, propertyFieldName, queryGeometry, queryBbox, predicate, limit);
 			}

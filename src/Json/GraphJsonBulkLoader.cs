@@ -39,7 +39,7 @@ public static class GraphJsonBulkLoader
             rows++;
         }
         // If commit fails, its error is returned; the row count is not reported.
-        var commit=database.TryCommitTxn(txn);if(commit.IsError(out var commitError))return Robotico.Result.Result.Error<GraphJsonLoadStats>(commitError);
+        var commit=database.TryCommitTxn(txn);if(commit.IsError(out var commitError)){database.TryAbortTxn(txn);return Robotico.Result.Result.Error<GraphJsonLoadStats>(commitError);}
         return Robotico.Result.Result.Success(new GraphJsonLoadStats(rows,txn));
     }
 
@@ -63,7 +63,7 @@ public static class GraphJsonBulkLoader
             if(upsert.IsError(out var upsertError)){database.TryAbortTxn(txn);return Robotico.Result.Result.Error<GraphJsonLoadStats>(upsertError);}
             rows++;
         }
-        var commit=database.TryCommitTxn(txn);if(commit.IsError(out var commitError))return Robotico.Result.Result.Error<GraphJsonLoadStats>(commitError);
+        var commit=database.TryCommitTxn(txn);if(commit.IsError(out var commitError)){database.TryAbortTxn(txn);return Robotico.Result.Result.Error<GraphJsonLoadStats>(commitError);}
         return Robotico.Result.Result.Success(new GraphJsonLoadStats(rows,txn));
     }
 

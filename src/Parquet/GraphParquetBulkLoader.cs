@@ -95,11 +95,11 @@ public static class GraphParquetBulkLoader
             applied++;
         }
 
-        // A commit failure is returned without an abort call, leaving the transaction's state to
-        // the database.
+        // A commit failure aborts the transaction, and the commit error is what gets returned.
         var commitR = database.TryCommitTxn(txnId);
         if (commitR.IsError(out var commitErr))
         {
+            _ = database.TryAbortTxn(txnId);
             return Result.Error<GraphParquetLoadStats>(commitErr!);
         }
 
@@ -158,6 +158,7 @@ public static class GraphParquetBulkLoader
         var commitR = database.TryCommitTxn(txnId);
         if (commitR.IsError(out var commitErr))
         {
+            _ = database.TryAbortTxn(txnId);
             return Result.Error<GraphParquetLoadStats>(commitErr!);
         }
 

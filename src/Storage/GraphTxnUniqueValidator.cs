@@ -85,9 +85,14 @@ internal static class GraphTxnUniqueValidator
                     // Only the first label decides which schema and unique indexes apply to the
                     // vertex, so any further labels on the same upsert are never checked.
                     var uLabel = engine.Labels[(int)uReply.labels[0]];
-                    // A label with no schema leaves any earlier upsert of this node in the
-                    // overlay, so an older row can still be checked.
-                    if (!schema.TryGetLabelSchema(uLabel, out var uLs) || uLs == null) continue;
+                    // A label with no schema drops any earlier upsert of this node from the overlay
+                    // and its committed keys, as a tombstone does.
+                    if (!schema.TryGetLabelSchema(uLabel, out var uLs) || uLs == null)
+                    {
+                        deleted.Add(uReply.vertexId);
+                        upserts.Remove(uReply.vertexId);
+                        break;
+                    }
                     if (!LorrovexSlabV2Codec.TryDecodeRowBody(uLs.PropertyType, uReply.propertyPayload).IsSuccess(out var row, out var rowErr))
                         return Result.Error(rowErr!);
                     upserts[uReply.vertexId] = (uLabel, row);

@@ -739,18 +739,20 @@ internal sealed class LiveGraphEngine
 
             var slot = (int)vertexId;
             // The live count changes only on tombstone↔live transitions. Replacing one live vertex
-            // with another leaves it unchanged. The vertex's edges are kept as they are.
+            // with another leaves it unchanged. A live vertex upserted with no labels is deleted,
+            // so its edges and their properties go with it.
             var wasAlive = engine._vertexLabelIds[slot].Count > 0;
             var isAlive = storedLabels.Count > 0;
+            if (wasAlive && !isAlive)
+            {
+                return DeleteVertex(engine, vertexId);
+            }
+
             engine._vertexLabelIds = engine._vertexLabelIds.SetItem(slot, storedLabels);
             engine._propertyRows = engine._propertyRows.SetItem(slot, storedProps);
             if (!wasAlive && isAlive)
             {
                 engine._aliveVertexCount++;
-            }
-            else if (wasAlive && !isAlive)
-            {
-                engine._aliveVertexCount--;
             }
 
             return Result.Success();

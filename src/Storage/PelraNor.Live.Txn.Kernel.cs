@@ -210,9 +210,10 @@ internal static class GraphLiveDatabaseTxnKernel
             return Result.Success();
         }
 
-        // The committed id before apply is kept to detect progress; a new root is published only
-        // when applying moved it.
+        // The committed id and the partition's last applied index before apply are kept to detect
+        // progress; a new root is published when applying moved either.
         var beforeTxn = db.Peers.CommittedTxnId;
+        var beforeApplied = db.Peers.Cluster.Peer.GetLastApplied(partitionId);
         var committedTxnId = db.Peers.CommittedTxnId;
         var nextTxnId = db.Peers.NextTxnId;
         var applyResult = GraphRaftCommandApplyOps.TryApplyCommittedCommands(
@@ -232,7 +233,7 @@ internal static class GraphLiveDatabaseTxnKernel
 
         db.Peers.CommittedTxnId = committedTxnId;
         db.Peers.NextTxnId = nextTxnId;
-        if (beforeTxn != db.Peers.CommittedTxnId)
+        if (beforeTxn != db.Peers.CommittedTxnId || beforeApplied != db.Peers.Cluster.Peer.GetLastApplied(partitionId))
         {
             // Indexes are reused only when the applied commands did not report a mutation.
             return TryPublishCommittedRoot(db, !mutated, reuseRdf: true);
@@ -298,7 +299,13 @@ internal static class GraphLiveDatabaseTxnKernel
             db.Schema,
             ref nextTxnId,
             ref committedTxnId,
-            reuseIndexes => TryPublishCommittedRoot(db, reuseIndexes, reuseRdf: true));
+            reuseIndexes =>
+            {
+                // The ids are written back first, so the published root carries the new one.
+                db.Peers.NextTxnId = nextTxnId;
+                db.Peers.CommittedTxnId = committedTxnId;
+                return TryPublishCommittedRoot(db, reuseIndexes, reuseRdf: true);
+            });
         db.Peers.NextTxnId = nextTxnId;
         db.Peers.CommittedTxnId = committedTxnId;
         return result;

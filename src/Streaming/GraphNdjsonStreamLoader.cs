@@ -215,8 +215,7 @@ public static class GraphNdjsonStreamLoader
                         var commit = database.TryCommitTxn(openTxn.Value);
                         if (commit.IsError(out var ce))
                         {
-                            // The open transaction is not aborted here and openTxn still points at
-                            // it.
+                            AbortOpen(database, openTxn);
                             return Result.Error<GraphNdjsonLoadStats>(ce!);
                         }
 
@@ -235,6 +234,7 @@ public static class GraphNdjsonStreamLoader
                 var commit = database.TryCommitTxn(pending);
                 if (commit.IsError(out var ce))
                 {
+                    AbortOpen(database, pending);
                     return Result.Error<GraphNdjsonLoadStats>(ce!);
                 }
 

@@ -500,8 +500,8 @@ internal sealed class GraphLiveVectorIndexes
 
             foreach (var state in dirty)
             {
-                // HNSW is patched per changed vertex; IVF has no incremental path here and is
-                // rebuilt in full.
+                // HNSW without PQ is patched per changed vertex; with PQ, and IVF, which has no
+                // incremental path here, the structures are rebuilt in full.
                 if (state.Hnsw != null && state.Pq == null)
                     state.MaintainHnsw(vertexIds);
                 else

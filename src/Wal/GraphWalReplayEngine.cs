@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using PelraNor.Cluster;
 using PelraNor.Model;
 using PelraNor.Rdf;
 using PelraNor.Storage;
@@ -98,8 +99,11 @@ internal static class GraphWalReplayEngine
                         if (!commit.IsSuccess(out var commitId, out var cErr)) return Result.Error<ulong>(cErr);
                         if (openTxn != commitId)
                             return Result.Error<ulong>(GraphErrors.WalOrder("CommitTxn without matching Begin."));
-                        // Staged mutations reach the engine only here. If one fails partway, the
+                        // Staged mutations reach the engine only here, after the slot padding
+                        // that the live commit paths run first. If one fails partway, the
                         // mutations already applied stay applied and replay stops.
+                        var pad = GraphTxnEngineApply.TryPadForDistributedFrames(engine, [.. staged]);
+                        if (pad.IsError(out var pErr)) return Result.Error<ulong>(pErr);
                         var apply = ApplyStaged(engine, staged);
                         if (apply.IsError(out var aErr)) return Result.Error<ulong>(aErr);
                         // The result is the highest committed id, not the last one, so commits

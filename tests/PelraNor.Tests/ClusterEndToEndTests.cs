@@ -54,13 +54,16 @@ public sealed class ClusterEndToEndTests : IDisposable
         return [.. _names.Select(n => Open(n, peer: peers))];
     }
 
-    private void Upsert(PelraNorLiveDatabase db, ulong id, string name)
+    private void Upsert(PelraNorLiveDatabase db, ulong id, string name, bool pump = true)
     {
         var txn = Ok(db.TryBeginTxn());
         Assert.True(db.TryUpsertVertexCells(txn, id, [0u], [.. LiveDb.Person(name, 1)]).IsSuccess());
         var committed = db.TryCommitTxn(txn);
         Assert.True(committed.IsSuccess(), committed.IsError(out var e) ? e.Message : null);
-        _transport.Pump(2);
+        if (pump)
+        {
+            _transport.Pump(2);
+        }
     }
 
     private static string Names(PelraNorLiveDatabase db) =>
@@ -74,6 +77,15 @@ public sealed class ClusterEndToEndTests : IDisposable
         Upsert(n2, 1, "Bob");
         Assert.Equal("0:Ann,1:Bob", Names(n1));
         Assert.Equal("0:Ann,1:Bob", Names(n2));
+
+        // Both nodes commit txn 3; each applies the other's entry, whose id is not above its own.
+        Upsert(n1, 2, "Cy", pump: false);
+        Upsert(n2, 1, "Bo");
+        foreach (var db in new[] { n1, n2 })
+        {
+            using var snapshot = Ok(db.TryBeginRead(GraphReadIsolationLevel.Snapshot));
+            Assert.Equal(["Ann", "Bo", "Cy"], Ok(snapshot.TryEnumerateVertices(LiveDb.PersonType)).Select(v => v.Properties[0].GetUtf8String()));
+        }
 
         var txn = Ok(n1.TryBeginTxn());
         Assert.True(n1.TryUpsertEdge(txn, 0, 1, 0).IsSuccess());
@@ -109,6 +121,14 @@ public sealed class ClusterEndToEndTests : IDisposable
         Assert.True(n1.TryCommitTxn(txn).IsSuccess());
         Assert.Equal("1:Bob", Names(n2));
         Assert.Equal("0:Ann", Names(n1));
+        using (var serializable = Ok(n2.TryBeginRead(GraphReadIsolationLevel.Serializable)))
+        {
+            Assert.Equal(n2.LastCommittedTxnId, serializable.SnapshotTxnId);
+            Assert.Single(Ok(serializable.TryEnumerateVertices(LiveDb.PersonType)), v => !v.Properties.IsDefaultOrEmpty);
+        }
+
+        n2.Dispose();
+        Assert.Equal("1:Bob", Names(Open("n2", peer: false)));
     }
 
     [Fact]

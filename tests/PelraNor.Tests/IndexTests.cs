@@ -145,6 +145,7 @@ public class IndexTests
         Assert.Equal([0UL, 1UL, 2UL], Ids(index.TrySearch("Place", "box", query, GraphGeoBboxPredicate.IntersectsBbox, 10)));
         Assert.Equal([1UL], Ids(index.TrySearch("Place", "box", new LorrovexEnvelope(4, 7, 4, 7), GraphGeoBboxPredicate.WithinBbox, 10)));
         Assert.Equal("MGR_GEO", Err(index.TrySearch("Place", "box", new LorrovexEnvelope(5, 1, 0, 1), GraphGeoBboxPredicate.IntersectsBbox, 10)).Code);
+        Assert.Equal("MGR_GEO", Err(index.TrySearch("Place", "box", new LorrovexEnvelope(double.NaN, 1, 0, 1), GraphGeoBboxPredicate.Intersects, 10)).Code);
 
         var probe = factory.CreatePoint(new Coordinate(5.5, 5.5)).AsBinary();
         Assert.Equal([1UL, 2UL], Ids(index.TrySearch("Place", "shape", probe, GraphGeoBboxPredicate.Intersects, 10)));

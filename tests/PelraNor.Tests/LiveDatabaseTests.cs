@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using LorrovexWire;
 using LorrovexWire.IO;
+using PelraNor.Diagnostics;
 using PelraNor.Model;
 using static PelraNor.Tests.StorageCoreTests;
 
@@ -21,6 +22,12 @@ public class LiveDatabaseTests
 
         var again = PelraNorLiveDatabaseFactory.TryCreateLive(new PelraNorCreateLiveOptions(live.Path, ["Person"], []));
         Assert.Equal("MGR_FILE_EXISTS", Err(again).Code);
+
+        // Bad slow-query settings throw before anything is written, so the retry creates the store.
+        var other = live.Dir.File("other.mishgraph");
+        var badLog = new GraphSlowQueryLogOptions { Capacity = 0 };
+        Assert.Throws<ArgumentOutOfRangeException>(() => PelraNorLiveDatabaseFactory.TryCreateLive(new PelraNorCreateLiveOptions(other, ["Person"], [], slowQueryLog: badLog)));
+        Ok(PelraNorLiveDatabaseFactory.TryCreateLive(new PelraNorCreateLiveOptions(other, ["Person"], []))).Dispose();
     }
 
     [Fact]
@@ -53,6 +60,26 @@ public class LiveDatabaseTests
         Assert.Equal("MGR_TXN", ErrOf(db.TryCommitPreparedTxn(txn)).Code);
         var unprepared = Ok(db.TryBeginTxn());
         Assert.Equal("MGR_TXN_COORD", ErrOf(db.TryCommitPreparedTxn(unprepared)).Code);
+    }
+
+    [Fact]
+    public void An_upsert_without_labels_deletes_the_vertex_with_its_edges_and_one_with_labels_revives_it_in_the_same_batch()
+    {
+        using var live = new LiveDb();
+        var db = live.Db;
+        live.Seed();
+        var txn = Ok(db.TryBeginTxn());
+        Assert.True(db.TryUpsertVertex(txn, 1, [], []).IsSuccess());
+        Assert.True(db.TryCommitTxn(txn).IsSuccess());
+        Assert.Equal((2, 1L), (Ok(db.TryCountVertices()), Ok(db.TryCountEdges())));
+
+        txn = Ok(db.TryBeginTxn());
+        Assert.True(db.TryUpsertVertexCells(txn, 1, [0u], [.. LiveDb.Person("Bob", 42)]).IsSuccess());
+        Assert.True(db.TryUpsertEdge(txn, 1, 0, 0).IsSuccess());
+        var committed = db.TryCommitTxn(txn);
+        Assert.True(committed.IsSuccess(), committed.IsError(out var e) ? e.Message : null);
+        Assert.True(db.TryCheckpoint().IsSuccess());
+        Assert.Equal(2L, Ok(live.Reopen().TryCountEdges()));
     }
 
     [Fact]

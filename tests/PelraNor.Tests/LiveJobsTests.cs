@@ -90,6 +90,13 @@ public class LiveJobsTests
         Assert.Equal("MGR_UNIQUE", ErrOf(db.TryCommitTxn(txn)).Code);
         Assert.True(db.TryAbortTxn(txn).IsSuccess());
         Assert.Equal(5, Ok(db.TryCountVertices()));
+
+        // Ann's vertex becomes a City (no schema) in the same transaction, so her name is free.
+        Commit(db, txn =>
+        {
+            Assert.True(db.TryUpsertVertex(txn, 0, [1u], []).IsSuccess());
+            Assert.True(db.TryUpsertVertexCells(txn, 5, [0u], [.. Cells(2, "Ann")]).IsSuccess());
+        });
     }
 
     [Fact]
@@ -190,6 +197,22 @@ public class LiveJobsTests
     }
 
     [Fact]
+    public void A_schema_migration_that_the_indexes_refuse_changes_nothing()
+    {
+        var cityType = new LorrovexTypeDescriptor([new LorrovexFieldDescriptor(0, "title", LorrovexWireType.Utf8String)]);
+        using var live = new LiveDb(labelSchemas: [LiveDb.PersonSchema, new GraphLabelPropertySchema("City", cityType)]);
+        var db = live.Db;
+        Assert.True(db.TryRegisterFullTextIndex(new GraphFullTextIndexDescriptor("City", "title")).IsSuccess());
+        var widened = new LorrovexTypeDescriptor([.. LiveDb.PersonType.Fields, new LorrovexFieldDescriptor(2, "email", LorrovexWireType.Utf8String)]);
+        Assert.Equal("MGR_FORMAT", ErrOf(db.TryMigrateSchema([LiveDb.PersonSchema with { PropertyType = widened }])).Code);
+        Commit(db, txn =>
+        {
+            Assert.True(db.TryUpsertVertexCells(txn, 0, [0u], [.. LiveDb.Person("Ann", 31)]).IsSuccess());
+            Assert.True(db.TryUpsertVertexCells(txn, 1, [1u], [LorrovexCellValue.Utf8String("Oslo")]).IsSuccess());
+        });
+    }
+
+    [Fact]
     public void Backup_and_restore_bring_the_data_back_in_a_new_path()
     {
         using var live = new LiveDb();
@@ -200,8 +223,17 @@ public class LiveJobsTests
         Assert.Equal(manifest, Ok(PelraNorLiveDatabaseFactory.TryReadBackupManifest(backupRoot)));
         Assert.Equal("MGR_RESTORE", Err(PelraNorLiveDatabaseFactory.TryReadBackupManifest(live.Dir.File("nothing"))).Code);
 
+        // A bundle without its prepared-transaction sidecar is refused before anything is written.
+        var sidecar = Path.Combine(backupRoot, manifest.PreparedTxnRelativePath!);
+        var sidecarBytes = File.ReadAllBytes(sidecar);
+        File.Delete(sidecar);
+        var target = live.Dir.File("restored/graph.mishgraph");
+        Assert.Equal("MGR_RESTORE", Err(PelraNorLiveDatabaseFactory.TryRestoreLive(new GraphBackupRestoreOptions(backupRoot, target))).Code);
+        Assert.False(File.Exists(target));
+        File.WriteAllBytes(sidecar, sidecarBytes);
+
         var schema = Ok(GraphSchemaRegistry.TryCreate(["Person", "City"], [LiveDb.PersonSchema], ["KNOWS", "LIVES_IN"], []));
-        using var restored = Ok(PelraNorLiveDatabaseFactory.TryRestoreLive(new GraphBackupRestoreOptions(backupRoot, live.Dir.File("restored/graph.mishgraph"), schemaRegistry: schema)));
+        using var restored = Ok(PelraNorLiveDatabaseFactory.TryRestoreLive(new GraphBackupRestoreOptions(backupRoot, target, schemaRegistry: schema)));
         Assert.Equal(3, Ok(restored.TryCountVertices()));
         Assert.Equal(LorrovexCellValue.Int32(2019), Ok(restored.TryReadEdge(0, 1, 0)).Properties.Single());
 

@@ -147,6 +147,30 @@ public class VectorAndAlgorithmTests
     }
 
     [Fact]
+    public void Label_propagation_orders_communities_by_their_smallest_member()
+    {
+        using var live = new LiveDb();
+        var db = live.Db;
+        var txn = Ok(db.TryBeginTxn());
+        for (var v = 0UL; v < 6; v++)
+        {
+            Assert.True(db.TryUpsertVertex(txn, v, [1u], []).IsSuccess());
+        }
+
+        foreach (var (s, t) in new (ulong, ulong)[] { (0, 4), (4, 5), (5, 0), (1, 2), (2, 3), (3, 1) })
+        {
+            Assert.True(db.TryUpsertEdge(txn, s, t, 1).IsSuccess());
+        }
+
+        Assert.True(db.TryCommitTxn(txn).IsSuccess());
+        for (var seed = 0; seed < 8; seed++)
+        {
+            var communities = Ok(db.TryLabelPropagationCommunities(seed: seed)).Communities;
+            Assert.Equal([[0UL, 4UL, 5UL], [1UL, 2UL, 3UL]], communities.Select(c => c.Select(v => v.Value).ToArray()));
+        }
+    }
+
+    [Fact]
     public void Coordinator_exports_four_regions_binds_them_on_open_and_maintains_after_frames()
     {
         var engine = Graph();
