@@ -149,6 +149,12 @@ internal static class GraphLiveTxnCoordinatorOps
 
         if (!dualWriteRaft(txnId).IsSuccess(out var writes, out var dualWriteError))
         {
+            // The recorded decision is forgotten, so a recovery never commits what the caller aborts.
+            if (remoteLeaders.Count > 0)
+            {
+                coordinatorStore.TryForget(txnId);
+            }
+
             return Result.Error(dualWriteError);
         }
 

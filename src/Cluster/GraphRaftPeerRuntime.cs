@@ -75,7 +75,8 @@ public sealed class GraphRaftPeerRuntime
 
     /// <summary>
     /// The follower side: an accepted entry counts as committed. The next index appends, an earlier
-    /// one replaces that entry and drops the later ones, and a gap is refused.
+    /// one that is not applied yet replaces that entry and drops the later ones; a gap is refused,
+    /// and so is an index at or below the last applied one, since an applied entry is never replaced.
     /// </summary>
     public Result TryAcceptAppend(GraphPartitionId partition, GraphRaftLogEntry entry)
     {
@@ -87,6 +88,12 @@ public sealed class GraphRaftPeerRuntime
             {
                 return Result.Error(GraphErrors.TxnCoord(
                     $"Raft log gap on partition {partition.Value}: entry {entry.Index} after {last}."));
+            }
+
+            if (entry.Index <= _lastApplied.GetValueOrDefault(partition))
+            {
+                return Result.Error(GraphErrors.TxnCoord(
+                    $"Raft entry {entry.Index} on partition {partition.Value} is already applied."));
             }
 
             if (entry.Index <= last)

@@ -5,14 +5,21 @@ using Robotico.Result.Errors;
 
 namespace LorrovexWire;
 
-/// <summary>Orders two non-null cells of one ordered wire type.</summary>
+/// <summary>
+/// Orders a cell against a non-null key of one ordered wire type; a null cell orders before any key.
+/// </summary>
 public static class LorrovexCellSort
 {
     public static Result<int> TryCompareNonNullKey(LorrovexWireType wireType, in LorrovexCellValue left, in LorrovexCellValue right)
     {
-        if (left.IsNull || right.IsNull)
+        if (right.IsNull)
         {
-            return Fail("Cannot order a null cell.");
+            return Fail("Cannot order against a null key.");
+        }
+
+        if (left.IsNull)
+        {
+            return Result.Success(-1);
         }
 
         if (left.WireType != wireType || right.WireType != wireType)

@@ -155,6 +155,25 @@ public sealed class ClusterEndToEndTests : IDisposable
     }
 
     [Fact]
+    public void A_commit_whose_raft_write_fails_keeps_no_decision_to_recover_after_the_abort()
+    {
+        var dbs = Cluster(3);
+        var n1 = dbs[0];
+        var txn = Ok(n1.TryBeginTxn());
+        Assert.True(n1.TryUpsertVertexCells(txn, 0, [0u], [.. LiveDb.Person("Ann", 1)]).IsSuccess());
+        Assert.True(n1.TryUpsertVertexCells(txn, 1, [0u], [.. LiveDb.Person("Bob", 2)]).IsSuccess());
+        Assert.True(n1.TryPrepareTxn(txn).IsSuccess());
+        _transport.Down.UnionWith([N("n2"), N("n3")]);
+        Assert.Equal("MGR_TXN_COORD", ErrOf(n1.TryCommitPreparedTxn(txn)).Code);
+        Assert.True(n1.TryAbortTxn(txn).IsSuccess());
+
+        _transport.Down.Clear();
+        Assert.True(n1.TryAttachClusterRpcTransport(_transport).IsSuccess());
+        _transport.Pump(2);
+        Assert.All(dbs, db => Assert.Equal("", Names(db)));
+    }
+
+    [Fact]
     public void Failover_moves_leadership_state_spreads_to_the_other_nodes_and_rebalance_changes_replicas()
     {
         var dbs = Cluster(3);

@@ -49,6 +49,8 @@ public class ClusterTests
         follower.AdvanceLastApplied(P0, 1);
         follower.AdvanceLastApplied(P0, 0);
         Assert.Equal(1UL, follower.GetLastApplied(P0));
+        // An applied entry is never replaced, as by a leader that restarted its log.
+        Assert.Equal("MGR_TXN_COORD", ErrOf(follower.TryAcceptAppend(P0, new GraphRaftLogEntry(1, 3, [11]))).Code);
         Assert.Equal([2UL], follower.CaptureCommittedUnapplied(P0, follower.GetLastApplied(P0)).Select(e => e.Index));
     }
 

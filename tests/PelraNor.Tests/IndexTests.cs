@@ -62,6 +62,8 @@ public class IndexTests
         Assert.Equal(GraphAccessPathKind.SecondaryIndex, oslo.AccessPath);
         Assert.Equal([0UL, 1UL, 2UL], oslo.VertexIds.Select(v => v.Value).Order());
 
+        // A row whose age is null is outside every range and does not fail the seek.
+        Assert.True(index.TryAddVertex("Doc", 8, [LorrovexCellValue.Utf8String("Oslo"), default, LorrovexCellValue.Utf8String(""), LorrovexCellValue.Int32(8)]).IsSuccess());
         var range = new GraphIndexRangeBound(1, LorrovexCellValue.Int32(30), LorrovexCellValue.Int32(50));
         var ranged = Ok(index.TrySeek("Doc", new GraphIndexSeekSpec([Eq(0, LorrovexCellValue.Utf8String("Oslo"))], range)));
         Assert.Equal([1UL, 2UL], ranged.VertexIds.Select(v => v.Value).Order());
