@@ -193,19 +193,11 @@ internal sealed class GraphLiveClusterCoordinator
             return Result.Success();
         }
 
-        try
-        {
-            _files.WriteAllBytesAtomic(Path.Combine(_stateRoot, StateFileName), EncodeState(Raft));
-            return Result.Success();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return Result.Error(GraphErrors.Io(ex.Message));
-        }
+        return EncodeState(Raft).TryWriteFileAtomic(_files, Path.Combine(_stateRoot, StateFileName), GraphErrors.Io);
     }
 
     /// <summary>"MGRS", u16 version 1, u16 0, u32 n; per partition u32 id, u64 term, str leader, u32 k, k × str voter.</summary>
-    private static byte[] EncodeState(GraphRaftClusterState state)
+    private static GraphBinaryWriter EncodeState(GraphRaftClusterState state)
     {
         var writer = new GraphBinaryWriter();
         writer.WriteFileHeader(StateMagic, StateVersion, state.Partitions.Count);
@@ -222,7 +214,7 @@ internal sealed class GraphLiveClusterCoordinator
             }
         }
 
-        return writer.ToArray();
+        return writer;
     }
 
     private static Result<GraphRaftClusterState> TryDecodeState(byte[] bytes)

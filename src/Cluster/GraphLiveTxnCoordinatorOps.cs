@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using PelraNor.Storage;
 using PelraNor.Topology;
-using PelraNor.Wal;
 using Robotico.Result;
 
 namespace PelraNor.Cluster;
@@ -19,7 +18,7 @@ internal static class GraphLiveTxnCoordinatorOps
         GraphRaftClusterState? raft,
         IGraphRaftRpcTransport? transport,
         Func<Result> validateLocalFrames,
-        Func<GraphPartitionId, ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)>> framesForPartition)
+        Func<GraphPartitionId, ImmutableArray<GraphPreparedTxnMutationFrame>> framesForPartition)
     {
         ArgumentNullException.ThrowIfNull(partitionMap);
         ArgumentNullException.ThrowIfNull(validateLocalFrames);
@@ -36,7 +35,7 @@ internal static class GraphLiveTxnCoordinatorOps
         }
 
         // Remote partitions with frames, grouped by their effective leader node.
-        var groups = new SortedDictionary<string, List<(GraphPartitionId Partition, ImmutableArray<(GraphWalPayloadKind Kind, byte[] Payload)> Frames)>>(StringComparer.Ordinal);
+        var groups = new SortedDictionary<string, List<(GraphPartitionId Partition, ImmutableArray<GraphPreparedTxnMutationFrame> Frames)>>(StringComparer.Ordinal);
         foreach (var partition in openTxn.Participants.OrderBy(p => p.Value))
         {
             if (GraphPartitionPlacement.IsEffectiveLocalLeader(partitionMap, partition, raft))
@@ -112,10 +111,10 @@ internal static class GraphLiveTxnCoordinatorOps
         GraphPartitionMap partitionMap,
         IGraphRaftRpcTransport? transport,
         GraphCoordinatorTxnStore coordinatorStore,
-        Func<List<(GraphWalPayloadKind Kind, byte[] Payload)>> collectLocalFrames,
-        Func<List<(GraphWalPayloadKind Kind, byte[] Payload)>, Result> validateLocalFrames,
+        Func<List<GraphPreparedTxnMutationFrame>> collectLocalFrames,
+        Func<List<GraphPreparedTxnMutationFrame>, Result> validateLocalFrames,
         Func<ulong, Result<ImmutableArray<(GraphPartitionId Partition, ulong LogIndex)>>> dualWriteRaft,
-        Func<ulong, List<(GraphWalPayloadKind Kind, byte[] Payload)>, ImmutableArray<(GraphPartitionId Partition, ulong LogIndex)>, Result> applyLocalCommit,
+        Func<ulong, List<GraphPreparedTxnMutationFrame>, ImmutableArray<(GraphPartitionId Partition, ulong LogIndex)>, Result> applyLocalCommit,
         out bool resetOpenTxn)
     {
         ArgumentNullException.ThrowIfNull(partitionMap);

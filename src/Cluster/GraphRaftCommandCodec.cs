@@ -11,7 +11,7 @@ namespace PelraNor.Cluster;
 /// </summary>
 internal static class GraphRaftCommandCodec
 {
-    internal static Result<byte[]> TryEncodeFrames(IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> frames)
+    internal static Result<byte[]> TryEncodeFrames(IReadOnlyList<GraphPreparedTxnMutationFrame> frames)
     {
         ArgumentNullException.ThrowIfNull(frames);
         var writer = new GraphBinaryWriter();

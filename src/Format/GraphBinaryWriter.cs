@@ -1,5 +1,8 @@
 using System.Buffers.Binary;
 using System.Text;
+using LorrovexWire.IO;
+using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace PelraNor.Format;
 
@@ -57,4 +60,18 @@ internal sealed class GraphBinaryWriter
     }
 
     internal byte[] ToArray() => _stream.ToArray();
+
+    /// <summary>Writes what this writer holds to <paramref name="path"/> atomically; an I/O failure becomes the error that <paramref name="toError"/> makes of its message.</summary>
+    internal Result TryWriteFileAtomic(IFileAccessPort files, string path, Func<string, IError> toError)
+    {
+        try
+        {
+            files.WriteAllBytesAtomic(path, ToArray());
+            return Result.Success();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return Result.Error(toError(ex.Message));
+        }
+    }
 }

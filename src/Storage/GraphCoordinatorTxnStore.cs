@@ -3,7 +3,6 @@ using LorrovexWire.IO;
 using PelraNor.Cluster;
 using PelraNor.Format;
 using PelraNor.Topology;
-using PelraNor.Wal;
 using Robotico.Result;
 
 namespace PelraNor.Storage;
@@ -62,7 +61,7 @@ internal sealed class GraphCoordinatorTxnStore
         }
     }
 
-    internal Result TryRecordCommit(ulong txnId, IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> localFrames, IReadOnlyCollection<GraphNodeId> remoteLeaders)
+    internal Result TryRecordCommit(ulong txnId, IReadOnlyList<GraphPreparedTxnMutationFrame> localFrames, IReadOnlyCollection<GraphNodeId> remoteLeaders)
     {
         ArgumentNullException.ThrowIfNull(localFrames);
         ArgumentNullException.ThrowIfNull(remoteLeaders);
@@ -101,16 +100,13 @@ internal sealed class GraphCoordinatorTxnStore
             }
         }
 
-        try
+        var written = writer.TryWriteFileAtomic(_files, _path, GraphErrors.TxnCoord);
+        if (written.IsSuccess())
         {
-            _files.WriteAllBytesAtomic(_path, writer.ToArray());
             _decisions = next;
-            return Result.Success();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return Result.Error(GraphErrors.TxnCoord(ex.Message));
-        }
+
+        return written;
     }
 
     private static bool TryDecode(byte[] bytes, out ImmutableSortedDictionary<ulong, GraphCoordinatorCommitDecision> decisions)

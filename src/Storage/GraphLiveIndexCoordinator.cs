@@ -122,23 +122,22 @@ internal sealed class GraphLiveIndexCoordinator
             return Result.Success();
         }
 
-        var vector = Vector;
-        var fullText = FullText;
-        var geo = Geo;
-        if (!Vector.TryExport().IsSuccess(out var vectorBytes, out var error) ||
-            (vectorBytes.Length > 0 && (vector = new GraphLiveVectorIndexes()).TryHydrateDescriptorsThenRebuild(schema, vectorBytes, _engine).IsError(out error)))
+        // Each kind is exported and hydrated into the fresh instance against the new schema; a kind
+        // with nothing registered keeps its instance.
+        static Result<T> Rehydrate<T>(T current, Result<byte[]> exported, T fresh, Func<T, byte[], Result> hydrate)
         {
-            return Result.Error(error);
+            if (!exported.IsSuccess(out var bytes, out var error) || (bytes.Length > 0 && hydrate(fresh, bytes).IsError(out error)))
+            {
+                return Result.Error<T>(error);
+            }
+
+            return Result.Success(bytes.Length > 0 ? fresh : current);
         }
 
-        if (!FullText.TryExport().IsSuccess(out var fullTextBytes, out error) ||
-            (fullTextBytes.Length > 0 && (fullText = new GraphLiveFullTextIndexes()).TryHydrateDescriptorsThenRebuild(schema, fullTextBytes, _engine).IsError(out error)))
-        {
-            return Result.Error(error);
-        }
-
-        if (!Geo.TryExport().IsSuccess(out var geoBytes, out error) ||
-            (geoBytes.Length > 0 && (geo = new GraphLiveGeoIndexes()).TryHydrateDescriptorsThenRebuild(schema, geoBytes, _engine).IsError(out error)))
+        var engine = _engine;
+        if (!Rehydrate(Vector, Vector.TryExport(), new GraphLiveVectorIndexes(), (v, b) => v.TryHydrateDescriptorsThenRebuild(schema, b, engine)).IsSuccess(out var vector, out var error) ||
+            !Rehydrate(FullText, FullText.TryExport(), new GraphLiveFullTextIndexes(), (f, b) => f.TryHydrateDescriptorsThenRebuild(schema, b, engine)).IsSuccess(out var fullText, out error) ||
+            !Rehydrate(Geo, Geo.TryExport(), new GraphLiveGeoIndexes(), (g, b) => g.TryHydrateDescriptorsThenRebuild(schema, b, engine)).IsSuccess(out var geo, out error))
         {
             return Result.Error(error);
         }
@@ -168,7 +167,7 @@ internal sealed class GraphLiveIndexCoordinator
     internal Result TryMaintainAfterPropertyFrames(
         LiveGraphEngine engine,
         GraphSchemaRegistry schema,
-        IReadOnlyList<(GraphWalPayloadKind Kind, byte[] Payload)> frames)
+        IReadOnlyList<GraphPreparedTxnMutationFrame> frames)
     {
         ArgumentNullException.ThrowIfNull(engine);
         ArgumentNullException.ThrowIfNull(schema);

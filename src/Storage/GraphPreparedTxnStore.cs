@@ -141,15 +141,7 @@ internal sealed class GraphPreparedTxnStore
             writer.WriteBlob(frameList);
         }
 
-        try
-        {
-            _files.WriteAllBytesAtomic(Path, writer.ToArray());
-            return Result.Success();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return Result.Error(GraphErrors.TxnPrep(ex.Message));
-        }
+        return writer.TryWriteFileAtomic(_files, Path, GraphErrors.TxnPrep);
     }
 
     private static bool TryDecode(byte[] bytes, out List<GraphTxnPrepareRequest> branches, out string message)

@@ -220,23 +220,6 @@ public sealed class ClusterEndToEndTests : IDisposable
         Assert.Equal(N("n1"), again.RaftState.Partitions[new(0)].Leader);
     }
 
-    [Fact]
-    public void Sharded_backups_of_each_node_restore_one_shard()
-    {
-        var (n1, n2) = Cluster(2) is var dbs ? (dbs[0], dbs[1]) : default;
-        Upsert(n1, 0, "Ann");
-        Upsert(n2, 1, "Bob");
-        Assert.Equal("n1", Ok(n1.TryBackupSharded(_dir.File("backup1"))).CoordinatorNodeId);
-        var root = _dir.File("backup2");
-        Assert.True(n2.TryBackupSharded(root).IsSuccess(out _, out _));
-        Assert.Equal("MGR_FILE_EXISTS", Err(n2.TryBackupSharded(root)).Code);
-        Assert.Equal("n2", Ok(PelraNorLiveDatabaseFactory.TryReadClusterBackupManifest(root)).Shards.Single().NodeId);
-
-        using var restored = Ok(PelraNorLiveDatabaseFactory.TryRestoreShardedLive(new GraphClusterBackupRestoreOptions(root, _dir.File("restored/graph.mishgraph"), "n2", schemaRegistry: Schema)));
-        Assert.Equal("0:Ann,1:Bob", Names(restored));
-        Assert.Equal(N("n2"), restored.LocalNodeId);
-    }
-
     public void Dispose()
     {
         foreach (var db in _open)

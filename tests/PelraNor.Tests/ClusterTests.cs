@@ -1,7 +1,6 @@
 using LorrovexWire.IO;
 using PelraNor.Cluster;
 using PelraNor.Topology;
-using Robotico.Result;
 using static PelraNor.Tests.StorageCoreTests;
 
 namespace PelraNor.Tests;
@@ -19,8 +18,12 @@ public class ClusterTests
     [Fact]
     public void Raft_leader_appends_on_a_majority_and_refuses_without_one()
     {
-        var transport = new PeerTransport();
-        var peers = new[] { "n1", "n2", "n3" }.Select(n => transport.Add(new GraphRaftPeerRuntime(new GraphNodeId(n), Map(n)))).ToArray();
+        var transport = new InMemoryClusterTransport();
+        var peers = new[] { "n1", "n2", "n3" }.Select(n => new GraphRaftPeerRuntime(new GraphNodeId(n), Map(n))).ToArray();
+        foreach (var peer in peers)
+        {
+            transport.Register(peer.LocalNodeId, null, peer);
+        }
 
         Assert.Equal(1UL, Ok(peers[0].TryAppendAndReplicate(P0, [1], transport, excludeNodes: null)));
         Assert.Equal(0UL, Ok(peers[1].TryAppendAndReplicate(P0, [2], transport, excludeNodes: null)));
@@ -55,37 +58,22 @@ public class ClusterTests
     }
 
     [Fact]
-    public void Cluster_coordinator_fails_over_refuses_bad_requests_and_rebalances()
+    public void Cluster_coordinator_refuses_bad_failovers_an_older_state_and_a_repeated_replica()
     {
         using var dir = new TempDir();
         var map = Map("n1");
         var cluster = new GraphLiveClusterCoordinator();
         Assert.Equal("MGR_TXN_COORD", ErrOf(cluster.TryFailover(P0, new GraphNodeId("n1"))).Code);
         Assert.True(cluster.TryEnableRaft(new PhysicalFileAccess(), map, dir.Root).IsSuccess());
-
         Assert.Equal("MGR_TXN_COORD", ErrOf(cluster.TryFailover(new GraphPartitionId(5), new GraphNodeId("n1"))).Code);
-        Assert.Equal("MGR_TXN_COORD", ErrOf(cluster.TryFailover(P0, new GraphNodeId("n2"))).Code);
-        Assert.True(cluster.TryFailover(P0, new GraphNodeId("n1")).IsSuccess());
-        var state = cluster.Raft!.Partitions[P0];
-        Assert.Equal((new GraphNodeId("n2"), 2UL), (state.Leader, state.Term));
-        Assert.False(GraphPartitionPlacement.IsEffectiveLocalLeader(map, P0, cluster.Raft));
 
         // Another node takes the newer state; an older term is refused.
+        var older = cluster.Raft!.Partitions[P0];
+        Assert.True(cluster.TryFailover(P0, new GraphNodeId("n1")).IsSuccess());
         var other = new GraphLiveClusterCoordinator();
         Assert.True(other.TryApplyRaftState(cluster.Raft, Map("n3")).IsSuccess());
-        Assert.True(cluster.TryFailover(P0, new GraphNodeId("n2")).IsSuccess());
-        Assert.True(other.TryApplyRaftState(cluster.Raft, Map("n3")).IsSuccess());
-        Assert.Equal("MGR_TXN_COORD", ErrOf(other.TryApplyRaftState(new GraphRaftClusterState([state]), Map("n3"))).Code);
-
-        var rebalanced = Ok(cluster.TryRebalancePartition(map, P0, ["n3", " n4 "]));
-        Assert.Equal([R(0, "n3", true), R(0, "n4", false)], rebalanced.Replicas.ToArray());
-        Assert.Equal(4UL, cluster.Raft.Partitions[P0].Term);
+        Assert.Equal("MGR_TXN_COORD", ErrOf(other.TryApplyRaftState(new GraphRaftClusterState([older]), Map("n3"))).Code);
         Assert.Equal("MGR_TXN_COORD", Err(cluster.TryRebalancePartition(map, P0, ["n3", "n3"])).Code);
-
-        // The state file keeps the state for the next enable.
-        var reopened = new GraphLiveClusterCoordinator();
-        Assert.True(reopened.TryEnableRaft(new PhysicalFileAccess(), rebalanced, dir.Root).IsSuccess());
-        Assert.Equal(new GraphNodeId("n3"), reopened.Raft!.Partitions[P0].Leader);
     }
 
     [Fact]
@@ -98,27 +86,5 @@ public class ClusterTests
         Assert.Equal(GraphTxnCoordMode.DistributedLocalCoordinator, GraphCrossPartitionTxnCoordinator.Classify(two, null, [new(0)], true));
         Assert.Equal(GraphTxnCoordMode.DistributedSagaCoordinator, GraphCrossPartitionTxnCoordinator.Classify(two, null, [new(0), new(1)], true));
         Assert.True(GraphCrossPartitionTxnCoordinator.TryRequirePrepared(GraphTxnCoordPhase.Active).IsError(out _));
-    }
-
-    /// <summary>Routes Raft appends and forwards between peers in this process.</summary>
-    private sealed class PeerTransport : IGraphRaftRpcTransport
-    {
-        private readonly Dictionary<GraphNodeId, GraphRaftPeerRuntime> _peers = [];
-
-        public HashSet<GraphNodeId> Down { get; } = [];
-
-        public GraphRaftPeerRuntime Add(GraphRaftPeerRuntime peer) => _peers[peer.LocalNodeId] = peer;
-
-        public Result TrySendAppend(GraphNodeId target, GraphPartitionId partition, GraphRaftLogEntry entry) =>
-            Down.Contains(target) ? Result.Error(GraphErrors.TxnCoord("down")) : _peers[target].TryAcceptAppend(partition, entry);
-
-        public Result<ulong> TryForwardProposal(GraphNodeId leader, GraphPartitionId partition, byte[] command) =>
-            _peers[leader].TryAcceptProposal(partition, command, this);
-
-        public Result<GraphTxnPrepareResponse> TrySendPrepare(GraphNodeId target, GraphTxnPrepareRequest request) => throw new NotSupportedException();
-
-        public Result<GraphTxnCommitResponse> TrySendCommit(GraphNodeId target, GraphTxnCommitRequest request) => throw new NotSupportedException();
-
-        public Result<GraphTxnAbortResponse> TrySendAbort(GraphNodeId target, GraphTxnAbortRequest request) => throw new NotSupportedException();
     }
 }

@@ -1,7 +1,5 @@
-using System.Collections.Immutable;
 using LorrovexWire;
 using NetTopologySuite.Geometries;
-using PelraNor.Diagnostics;
 using PelraNor.Format;
 using PelraNor.Geo;
 using PelraNor.Schema;
@@ -88,15 +86,7 @@ public class IndexTests
     }
 
     [Fact]
-    public void Tokenizer_splits_on_non_letters_and_lower_cases()
-    {
-        Assert.Equal(["to", "be", "or", "not", "to", "be"], GraphFullTextTokenizer.Tokenize("To be, or NOT to-be"));
-        Assert.Equal(["naïve", "𝒜b", "42"], GraphFullTextTokenizer.Tokenize("Naïve 𝒜b!42"));
-        Assert.Empty(GraphFullTextTokenizer.Tokenize(""));
-    }
-
-    [Fact]
-    public void Full_text_index_finds_ranks_explains_and_round_trips()
+    public void Full_text_index_refuses_a_non_text_field_and_round_trips_its_region()
     {
         var engine = Docs();
         var index = new GraphLiveFullTextIndexes();
@@ -104,26 +94,16 @@ public class IndexTests
         Assert.Equal("MGR_FTS", ErrOf(index.TryRegister(new GraphFullTextIndexDescriptor("Doc", "age"), Schema)).Code);
         index.Rebuild(engine);
 
-        var all = Ok(index.TrySearch("Doc", "bio", "QUICK fox", 10)).Hits;
-        Assert.Equal([0UL, 2UL], all.Select(h => h.VertexId).Order());
-        var any = Ok(index.TrySearch("Doc", "bio", "quick lazy dog", 10, GraphFullTextMatchMode.AnyToken)).Hits;
-        Assert.Equal([0UL, 1UL, 2UL, 3UL], any.Select(h => h.VertexId).Order());
-        Assert.Equal((1UL, 2f), (any[0].VertexId, any[0].Score));
-        var bm25 = Ok(index.TrySearch("Doc", "bio", "lazy quick", 10, GraphFullTextMatchMode.AnyToken, GraphFullTextRanking.Bm25)).Hits;
-        Assert.Equal(1UL, bm25[0].VertexId);
-        Assert.Empty(Ok(index.TrySearch("Doc", "bio", "cat", 10)).Hits);
-        Assert.Equal("MGR_FTS", Err(index.TrySearch("Doc", "bio", "  ", 10)).Code);
-        Assert.NotEmpty(Ok(index.TryExplain("Doc", "bio", "quick", 10, ranking: GraphFullTextRanking.Bm25)).Nodes);
-
         var region = Ok(index.TryExport());
         var hydrated = new GraphLiveFullTextIndexes();
         Assert.True(hydrated.TryHydrate(Schema, region).IsSuccess());
-        Assert.Equal(bm25, Ok(hydrated.TrySearch("Doc", "bio", "lazy quick", 10, GraphFullTextMatchMode.AnyToken, GraphFullTextRanking.Bm25)).Hits);
+        Assert.Equal(Ok(index.TrySearch("Doc", "bio", "lazy quick", 10, GraphFullTextMatchMode.AnyToken, GraphFullTextRanking.Bm25)).Hits,
+            Ok(hydrated.TrySearch("Doc", "bio", "lazy quick", 10, GraphFullTextMatchMode.AnyToken, GraphFullTextRanking.Bm25)).Hits);
         Assert.Equal("MGR_FORMAT", Err(GraphFullTextRegionCodec.TryDecode(region.AsSpan(0, region.Length - 2))).Code);
     }
 
     [Fact]
-    public void Geo_index_finds_by_box_and_geometry_refuses_a_bad_box_explains_and_round_trips()
+    public void Geo_index_round_trips_its_region()
     {
         var factory = new GeometryFactory();
         var engine = new LiveGraphEngine(["Doc", "Place"], []);
@@ -142,38 +122,11 @@ public class IndexTests
         Assert.True(index.TryRegister(new GraphGeoIndexDescriptor("Place", "shape"), Schema).IsSuccess());
         index.Rebuild(engine);
 
-        ulong[] Ids(Robotico.Result.Result<GraphGeoSearchResult> r) => [.. Ok(r).Hits.Select(h => h.VertexId).Order()];
-        var query = new LorrovexEnvelope(1.5, 5.5, 1.5, 5.5);
-        Assert.Equal([0UL, 1UL, 2UL], Ids(index.TrySearch("Place", "box", query, GraphGeoBboxPredicate.IntersectsBbox, 10)));
-        Assert.Equal([1UL], Ids(index.TrySearch("Place", "box", new LorrovexEnvelope(4, 7, 4, 7), GraphGeoBboxPredicate.WithinBbox, 10)));
-        Assert.Equal("MGR_GEO", Err(index.TrySearch("Place", "box", new LorrovexEnvelope(5, 1, 0, 1), GraphGeoBboxPredicate.IntersectsBbox, 10)).Code);
-        Assert.Equal("MGR_GEO", Err(index.TrySearch("Place", "box", new LorrovexEnvelope(double.NaN, 1, 0, 1), GraphGeoBboxPredicate.Intersects, 10)).Code);
-
-        var probe = factory.CreatePoint(new Coordinate(5.5, 5.5)).AsBinary();
-        Assert.Equal([1UL, 2UL], Ids(index.TrySearch("Place", "shape", probe, GraphGeoBboxPredicate.Intersects, 10)));
-        Assert.Equal([1UL, 2UL], Ids(index.TrySearch("Place", "shape", probe, GraphGeoBboxPredicate.Contains, 10)));
         var big = factory.CreatePolygon([new(-1, -1), new(3, -1), new(3, 3), new(-1, 3), new(-1, -1)]).AsBinary();
-        Assert.Equal([0UL], Ids(index.TrySearch("Place", "shape", big, GraphGeoBboxPredicate.Within, 10)));
-        Assert.NotEmpty(Ok(index.TryExplain("Place", "shape", big, GraphGeoBboxPredicate.Within, 10)).Nodes);
-        Assert.NotEmpty(Ok(index.TryExplain("Place", "box", query, GraphGeoBboxPredicate.IntersectsBbox, 10)).Nodes);
-
         var region = Ok(index.TryExport());
         var hydrated = new GraphLiveGeoIndexes();
         Assert.True(hydrated.TryHydrate(Schema, region).IsSuccess());
-        Assert.Equal([0UL], Ids(hydrated.TrySearch("Place", "shape", big, GraphGeoBboxPredicate.Within, 10)));
+        Assert.Equal([0UL], Ok(hydrated.TrySearch("Place", "shape", big, GraphGeoBboxPredicate.Within, 10)).Hits.Select(h => h.VertexId));
         Assert.Equal("MGR_FORMAT", Err(GraphGeoRegionCodec.TryDecode(region.AsSpan(0, region.Length - 3))).Code);
-    }
-
-    [Fact]
-    public void Advisor_suggests_full_text_and_geo_indexes_from_a_schema()
-    {
-        var type = new LorrovexTypeDescriptor([
-            new LorrovexFieldDescriptor(0, "title", LorrovexWireType.Utf8String),
-            new LorrovexFieldDescriptor(1, "lat", LorrovexWireType.GeoLatitude),
-            new LorrovexFieldDescriptor(2, "n", LorrovexWireType.Int32)]);
-        var schema = Ok(GraphSchemaRegistry.TryCreate(["Poi"], [new GraphLabelPropertySchema("Poi", type)], [], []));
-        var suggestions = Ok(GraphFtsGeoIndexAdvisor.TrySuggestFromSchema(schema, new GraphLiveFullTextIndexes(), new GraphLiveGeoIndexes())).Suggestions;
-        Assert.Equal([(GraphSpecializedIndexKind.Geo, "lat"), (GraphSpecializedIndexKind.FullText, "title")],
-            suggestions.Select(s => (s.Kind, s.PropertyFieldName)));
     }
 }

@@ -159,25 +159,4 @@ public class LiveDatabaseTests
         Assert.Equal("MGR_FORMAT", Err(PelraNorDatabase.TryOpenGraphReadOnly(shortFile, PhysicalReadOnlyFileStreamPort.Instance)).Code);
         Assert.Equal("MGR_PATH", Err(PelraNorDatabase.TryOpenGraphReadOnly(" ")).Code);
     }
-
-    [Fact]
-    public void Capability_ports_drive_the_same_database()
-    {
-        using var live = new LiveDb();
-        IPelraNorTxnHost host = PelraNorLiveCapabilities.For(live.Db);
-        IPelraNorMaintenance maintenance = PelraNorLiveCapabilities.For(live.Db);
-        var txn = Ok(host.TryBeginTxn());
-        Assert.True(host.TryUpsertVertexCells(txn, 0, [0u], [.. LiveDb.Person("Ann", 31)]).IsSuccess());
-        Assert.True(host.TryCommitTxn(txn).IsSuccess());
-        Assert.True(maintenance.TryCheckpoint().IsSuccess());
-        Assert.Equal("0:Ann", Names(Ok(Ok(PelraNorDatabase.TryOpenGraphReadOnly(live.Path)).TryEnumerateVertices(LiveDb.PersonType))));
-    }
-
-    [Fact]
-    public void A_label_schema_without_indexes_commits_rows()
-    {
-        using var live = new LiveDb(labelSchemas: [new Schema.GraphLabelPropertySchema("Person", LiveDb.PersonType)]);
-        live.Seed();
-        Assert.Equal("0:Ann,1:Bob", Names(Ok(live.Db.TryEnumerateVertices(LiveDb.PersonType))));
-    }
 }

@@ -131,14 +131,17 @@ public class LiveJobsTests
         Assert.DoesNotContain(Ok(db.TrySuggestFullTextAndGeoIndexes()).Suggestions, s => s.PropertyFieldName == "bio");
         Assert.Equal([0UL, 3UL], Ok(db.TrySearchFullText("Person", "bio", "FOXES", 10)).Hits.Select(h => h.VertexId).Order());
         Assert.Equal(3, Ok(db.TrySearchFullText("Person", "bio", "quick foxes", 10, GraphFullTextMatchMode.AnyToken, GraphFullTextRanking.Bm25)).Hits.Count);
-        Assert.NotEmpty(Ok(db.TryExplainFullTextSearch("Person", "bio", "quick", 10)).Nodes);
+        Assert.Equal("MGR_FTS", Err(db.TrySearchFullText("Person", "bio", "  ", 10)).Code);
+        Assert.Equal("FullTextIndexSeek", Ok(db.TryExplainFullTextSearch("Person", "bio", "quick", 10)).Nodes.Single().Operator);
 
         Assert.True(db.TryRegisterGeoIndex(new GraphGeoIndexDescriptor("Person", "area")).IsSuccess());
         Assert.Equal([1UL, 2UL], Ok(db.TrySearchGeo("Person", "area", new LorrovexEnvelope(12, 22, 1, 2), GraphGeoBboxPredicate.IntersectsBbox, 10)).Hits.Select(h => h.VertexId).Order());
-        Assert.NotEmpty(Ok(db.TryExplainGeoSearch("Person", "area", new LorrovexEnvelope(0, 1, 0, 1), GraphGeoBboxPredicate.WithinBbox, 10)).Nodes);
+        Assert.Equal("GeoIndexSeek", Ok(db.TryExplainGeoSearch("Person", "area", new LorrovexEnvelope(0, 1, 0, 1), GraphGeoBboxPredicate.WithinBbox, 10)).Nodes.Single().Operator);
+        Assert.Equal("MGR_GEO", Err(db.TrySearchGeo("Person", "area", new LorrovexEnvelope(5, 1, 0, 1), GraphGeoBboxPredicate.IntersectsBbox, 10)).Code);
+        Assert.Equal("MGR_GEO", Err(db.TrySearchGeo("Person", "area", new LorrovexEnvelope(double.NaN, 1, 0, 1), GraphGeoBboxPredicate.Intersects, 10)).Code);
         var box = new GeometryFactory().CreatePolygon([new(-1, -1), new(6, -1), new(6, 6), new(-1, 6), new(-1, -1)]).AsBinary();
         Assert.Equal(0UL, Ok(db.TrySearchGeo("Person", "area", box, GraphGeoBboxPredicate.Within, 10)).Hits.Single().VertexId);
-        Assert.NotEmpty(Ok(db.TryExplainGeoSearch("Person", "area", box, GraphGeoBboxPredicate.Intersects, 10)).Nodes);
+        Assert.Equal("GeoIndexSeek", Ok(db.TryExplainGeoSearch("Person", "area", box, GraphGeoBboxPredicate.Intersects, 10)).Nodes.Single().Operator);
     }
 
     [Fact]
@@ -239,6 +242,7 @@ public class LiveJobsTests
 
         var clusterRoot = live.Dir.File("cluster");
         var catalog = Ok(live.Db.TryBackupSharded(clusterRoot));
+        Assert.Equal("MGR_FILE_EXISTS", Err(live.Db.TryBackupSharded(clusterRoot)).Code);
         Assert.Equal("local", Ok(PelraNorLiveDatabaseFactory.TryReadClusterBackupManifest(clusterRoot)).Shards.Single().NodeId);
         Assert.Equal("local", catalog.CoordinatorNodeId);
         using var shard = Ok(PelraNorLiveDatabaseFactory.TryRestoreShardedLive(new GraphClusterBackupRestoreOptions(clusterRoot, live.Dir.File("shard/graph.mishgraph"), schemaRegistry: schema)));

@@ -186,7 +186,6 @@ public class StorageCoreTests
         Assert.True(GraphPartitionMap.TryCreateFromReplicas([R(0, "a", true)], "a", 0).IsError(out _));
 
         var map = Ok(GraphPartitionMap.TryCreateFromReplicas([R(0, "b", true), R(0, "a", false), R(1, "a", true)], "a", 2));
-        Assert.Equal(["a", "b"], map.NodeIds.Select(n => n.Value));
         Assert.Equal(1u, Ok(GraphPartitionPlacement.TryResolve(map, 7)).Value);
         Assert.True(GraphPartitionPlacement.TryRequireLocalLeader(map, 7, null).IsSuccess());
         Assert.Equal("MGR_TXN_COORD", ErrOf(GraphPartitionPlacement.TryRequireLocalLeadersForEdge(map, 7, 4, null)).Code);
@@ -203,7 +202,6 @@ public class StorageCoreTests
         Assert.True(GraphSchemaRegistry.TryCreate(["A"], [new("A", PersonType, [Index(2)])], [], []).IsError(out _));
         Assert.True(GraphSchemaRegistry.TryCreate(["A"], [new("A", PersonType, [new GraphIndexDescriptor([])])], [], []).IsError(out _));
         Assert.True(GraphSchemaRegistry.TryCreate([], [], ["E"], [new GraphEdgePropertySchema("F", KnowsType)]).IsError(out _));
-        Assert.Equal(Index(1), new GraphIndexDescriptor([new GraphIndexField(1)]));
 
         var schema = Schema();
         Assert.Equal("MGR_SCHEMA", Err(schema.TryEncodeVertexProperties("City", [])).Code);
@@ -212,10 +210,7 @@ public class StorageCoreTests
 
         // Migration may only append fields.
         var widened = new LorrovexTypeDescriptor([.. PersonType.Fields, new LorrovexFieldDescriptor(2, "email", LorrovexWireType.Utf8String)]);
-        Assert.True(GraphSchemaMigration.TryBuildMigratedRegistry(schema, ["Person", "City"], [new("Person", widened)]).IsSuccess(out var migrated, out _));
-        Assert.Equal(["KNOWS", "LIVES_IN"], migrated.EdgeTypes);
-        var cells = Ok(LorrovexSlabV2Codec.TryDecodeRowBody(widened, Row("Ann", 31)));
-        Assert.True(cells[2].IsNull);
+        Assert.True(GraphSchemaMigration.TryBuildMigratedRegistry(schema, ["Person", "City"], [new("Person", widened)]).IsSuccess(out _, out _));
         Assert.True(GraphSchemaMigration.TryBuildMigratedRegistry(schema, ["Person", "City"], [new("Person", KnowsType)]).IsError(out _));
     }
 

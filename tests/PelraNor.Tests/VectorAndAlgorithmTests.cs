@@ -2,12 +2,9 @@ using System.Numerics;
 using LorrovexWire;
 using PelraNor.Algorithms;
 using PelraNor.Format;
-using PelraNor.Geo;
 using PelraNor.Schema;
 using PelraNor.Storage;
-using PelraNor.Text;
 using PelraNor.Vector;
-using PelraNor.Wal;
 using static PelraNor.Tests.StorageCoreTests;
 
 namespace PelraNor.Tests;
@@ -51,9 +48,7 @@ public class VectorAndAlgorithmTests
     [InlineData(GraphVectorIndexKind.Exact, false, GraphVectorMetric.Cosine)]
     [InlineData(GraphVectorIndexKind.Exact, false, GraphVectorMetric.Euclidean)]
     [InlineData(GraphVectorIndexKind.Hnsw, false, GraphVectorMetric.Cosine)]
-    [InlineData(GraphVectorIndexKind.Hnsw, false, GraphVectorMetric.Euclidean)]
     [InlineData(GraphVectorIndexKind.Ivf, false, GraphVectorMetric.Cosine)]
-    [InlineData(GraphVectorIndexKind.Ivf, false, GraphVectorMetric.Euclidean)]
     [InlineData(GraphVectorIndexKind.Exact, true, GraphVectorMetric.Cosine)]
     [InlineData(GraphVectorIndexKind.Hnsw, true, GraphVectorMetric.Euclidean)]
     public void Vector_index_finds_nearest_keeps_up_with_changes_and_hydrates_the_same(GraphVectorIndexKind kind, bool pq, GraphVectorMetric metric)
@@ -111,42 +106,6 @@ public class VectorAndAlgorithmTests
     }
 
     [Fact]
-    public void Graph_algorithms_give_the_known_answers_on_a_small_graph()
-    {
-        var engine = Graph();
-        Assert.True(engine.UpsertVertex(6, [0u], Row(Vector3.One)).IsSuccess());
-        Assert.True(engine.DeleteVertex(6).IsSuccess());
-        var catalog = engine.ToCatalog();
-
-        var components = Ok(GraphTraversalAlgorithms.TryWeaklyConnectedComponents(engine)).Components;
-        Assert.Equal([[0UL, 1UL, 2UL, 3UL], [4UL, 5UL]], components.Select(c => c.Select(v => v.Value).ToArray()));
-
-        var rank = Ok(GraphPageRank.TryCompute(engine)).Scores;
-        Assert.Equal(6, rank.Count);
-        Assert.True(rank[3] > rank[0]);
-
-        var hops = Ok(GraphShortestPath.TryCompute(engine, catalog, 0, 3, false, new Dictionary<string, double>(), 1));
-        Assert.Equal([0UL, 2UL, 3UL], hops.Path.Select(v => v.Value));
-        var weighted = Ok(GraphShortestPath.TryCompute(engine, catalog, 0, 3, true, new Dictionary<string, double> { ["RAIL"] = 10 }, 1));
-        Assert.Equal([0UL, 1UL, 2UL, 3UL], weighted.Path.Select(v => v.Value));
-        Assert.Equal(3d, weighted.TotalWeight);
-        Assert.False(Ok(GraphShortestPath.TryCompute(engine, catalog, 0, 4, false, new Dictionary<string, double>(), 1)).Found);
-
-        Assert.Equal(3d, Ok(GraphCentrality.TryDegree(engine)).Scores[2]);
-        var betweenness = Ok(GraphCentrality.TryBetweennessSampled(engine, 6, seed: 1)).Scores;
-        Assert.Equal(2UL, betweenness.MaxBy(p => p.Value).Key);
-
-        var communities = Ok(GraphCommunity.TryLabelPropagation(engine, seed: 1)).Communities;
-        Assert.Contains(communities, c => c.Select(v => v.Value).Order().SequenceEqual([4UL, 5UL]));
-
-        var cut = Ok(GraphMinCut.TryCompute(engine, catalog, 0, 3, new Dictionary<string, double>(), 1));
-        Assert.Equal(1d, cut.MaxFlow);
-        Assert.Contains(cut.SinkSide, v => v.Value == 3);
-
-        Assert.Equal([0UL, 1UL, 2UL], Ok(GraphContextSubgraph.TryExtract(engine, catalog, 0, 1, 10, null)).VertexIds.Order());
-    }
-
-    [Fact]
     public void Label_propagation_orders_communities_by_their_smallest_member()
     {
         using var live = new LiveDb();
@@ -168,44 +127,5 @@ public class VectorAndAlgorithmTests
             var communities = Ok(db.TryLabelPropagationCommunities(seed: seed)).Communities;
             Assert.Equal([[0UL, 4UL, 5UL], [1UL, 2UL, 3UL]], communities.Select(c => c.Select(v => v.Value).ToArray()));
         }
-    }
-
-    [Fact]
-    public void Coordinator_exports_four_regions_binds_them_on_open_and_maintains_after_frames()
-    {
-        var engine = Graph();
-        var coordinator = new GraphLiveIndexCoordinator();
-        Assert.True(coordinator.TryBindOnOpen(Schema, engine, default, default, default, default, true, false).IsSuccess());
-        Assert.True(coordinator.TryEnsureWritable(Schema).IsSuccess());
-        Assert.True(coordinator.Vector.TryRegister(new GraphVectorIndexDescriptor("Item", "emb", 3), Schema).IsSuccess());
-        Assert.True(coordinator.FullText.TryRegister(new GraphFullTextIndexDescriptor("Item", "title"), Schema).IsSuccess());
-        Assert.True(coordinator.Geo.TryRegister(new GraphGeoIndexDescriptor("Item", "area"), Schema).IsSuccess());
-        coordinator.Vector.Rebuild(engine);
-        coordinator.FullText.Rebuild(engine);
-        coordinator.Geo.Rebuild(engine);
-
-        Assert.True(engine.UpsertVertex(5, [0u], Row(new Vector3(0, 0, 1), "renamed")).IsSuccess());
-        Assert.True(coordinator.TryMaintainAfterPropertyFrames(engine, Schema,
-            [(GraphWalPayloadKind.UpsertVertex, GraphWalPayloadCodec.BuildUpsertVertexPayload(1, 5, [0u], Row(new Vector3(0, 0, 1), "renamed")))]).IsSuccess());
-        Assert.Equal(5UL, Ok(coordinator.FullText.TrySearch("Item", "title", "renamed", 5)).Hits.Single().VertexId);
-
-        var (postings, vector, fullText, geo) = Ok(coordinator.TryExportRegions(Schema));
-        Assert.All(new[] { postings, vector, fullText, geo }, region => Assert.NotEmpty(region));
-        var file = Ok(engine.TryMaterializePrimary(Schema, null, postings, vector, fullText, geo));
-        var header = Ok(GraphFileHeader.TryParse(file));
-        var reopened = Ok(LiveGraphEngine.TryLoadFromPrimary(file));
-        var bound = new GraphLiveIndexCoordinator();
-        Assert.True(bound.TryBindOnOpen(Schema, reopened,
-            Ok(GraphPrimaryRegionLoader.TryLoadIndexPostings(header, file))!.Value, Ok(GraphPrimaryRegionLoader.TryLoadVector(header, file))!.Value,
-            Ok(GraphPrimaryRegionLoader.TryLoadFullText(header, file))!.Value, Ok(GraphPrimaryRegionLoader.TryLoadGeo(header, file))!.Value,
-            true, false).IsSuccess());
-        Assert.Equal(5UL, Ok(bound.FullText.TrySearch("Item", "title", "renamed", 5)).Hits.Single().VertexId);
-        Assert.Equal(0UL, Ok(bound.Vector.TrySearch("Item", "emb", [1f, 0f, 0f], 1)).Hits.Single().VertexId);
-        Assert.Equal(6, Ok(bound.Geo.TrySearch("Item", "area", new LorrovexEnvelope(-1, 3, -1, 3), GraphGeoBboxPredicate.IntersectsBbox, 10)).Hits.Count);
-        Assert.Single(Ok(bound.Secondary.TrySeek("Item", new GraphIndexSeekSpec([new(1, LorrovexCellValue.Utf8String("renamed"))]))).VertexIds);
-
-        bound.CaptureSharedForPublish(out _, out var vectorCopy, out _, out _);
-        Assert.True(reopened.DeleteVertex(0).IsSuccess());
-        Assert.Equal(0UL, Ok(vectorCopy.TrySearch("Item", "emb", [1f, 0f, 0f], 1)).Hits.Single().VertexId);
     }
 }

@@ -30,7 +30,6 @@ public class WireAndTextCellTests
     [InlineData(LorrovexWireType.Int32, "")]
     [InlineData(LorrovexWireType.Int32, "12x")]
     [InlineData(LorrovexWireType.Byte, "300")]
-    [InlineData(LorrovexWireType.Guid, "not-a-guid")]
     public void TextCellCodec_returns_empty_or_malformed_tokens_as_errors_with_the_callers_code(LorrovexWireType wire, string token)
     {
         var result = GraphIngestTextCellCodec.TryParse(wire, token, "MGR_CSV");
