@@ -131,6 +131,8 @@ public static class GraphClusterBackup
         ArgumentNullException.ThrowIfNull(topology);
         ArgumentNullException.ThrowIfNull(shardNodeIds);
 
+        if (string.IsNullOrWhiteSpace(clusterRootPath))
+            return Result.Error<GraphClusterBackupManifest>(GraphErrors.Path("Cluster backup root path is required."));
         if (shardNodeIds.Count == 0)
             return Result.Error<GraphClusterBackupManifest>(GraphErrors.Backup("At least one shard node id is required."));
 

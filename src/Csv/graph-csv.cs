@@ -16,8 +16,9 @@ internal static class GraphCsvText
     /// Splits the whole text into rows of cells. Blank or whitespace-only lines are skipped but
     /// still counted, so the line numbers in errors match the source text. The first malformed line
     /// stops the parse and its error is returned; no partial grid is returned.
+    /// lineNumbers receives each kept row's source line number.
     /// </summary>
-    internal static Result<IReadOnlyList<string[]>> TryParseRows(string csvText)
+    internal static Result<IReadOnlyList<string[]>> TryParseRows(string csvText, List<int> lineNumbers)
     {
         ArgumentNullException.ThrowIfNull(csvText);
         var rows = new List<string[]>();
@@ -33,6 +34,7 @@ internal static class GraphCsvText
             if (!parsed.IsSuccess(out var cells, out var err))
                 return Result.Error<IReadOnlyList<string[]>>(err);
             rows.Add(cells);
+            lineNumbers.Add(lineNo);
         }
 
         return Result.Success<IReadOnlyList<string[]>>(rows);
@@ -184,7 +186,8 @@ public static class GraphCsvBulkLoader
         if (labelId == uint.MaxValue)
             return Result.Error<GraphCsvLoadStats>(GraphErrors.Csv($"Unknown label '{options.LabelName}'."));
 
-        var rows = GraphCsvText.TryParseRows(csvText);
+        var lineNumbers = new List<int>();
+        var rows = GraphCsvText.TryParseRows(csvText, lineNumbers);
         if (!rows.IsSuccess(out var grid, out var rowsErr))
             return Result.Error<GraphCsvLoadStats>(rowsErr);
 
@@ -200,12 +203,12 @@ public static class GraphCsvBulkLoader
             return Result.Error<GraphCsvLoadStats>(txnErr);
 
         var rowsLoaded = 0;
-        // Data starts at the row after the header. r + 1 is the row's position among the non-blank
-        // rows, not the original line number when blank lines were skipped.
+        // Data starts at the row after the header. lineNumbers[r] is the row's source line number,
+        // counting skipped blank lines.
         for (var r = cols.FirstDataRow; r < grid.Count; r++)
         {
             var row = grid[r];
-            var upsert = TryUpsertVertexRow(database, txnId, labelId, schema, cols, row, r + 1);
+            var upsert = TryUpsertVertexRow(database, txnId, labelId, schema, cols, row, lineNumbers[r]);
             if (upsert.IsError(out var upsertErr))
             {
                 // The first bad row aborts the whole load, so nothing from the file is committed.
@@ -239,7 +242,8 @@ public static class GraphCsvBulkLoader
         ArgumentNullException.ThrowIfNull(csvText);
         options ??= new GraphCsvEdgeLoadOptions();
 
-        var rows = GraphCsvText.TryParseRows(csvText);
+        var lineNumbers = new List<int>();
+        var rows = GraphCsvText.TryParseRows(csvText, lineNumbers);
         if (!rows.IsSuccess(out var grid, out var rowsErr))
             return Result.Error<GraphCsvLoadStats>(rowsErr);
 
@@ -258,7 +262,7 @@ public static class GraphCsvBulkLoader
         for (var r = cols.FirstDataRow; r < grid.Count; r++)
         {
             var row = grid[r];
-            var upsert = TryUpsertEdgeRow(database, txnId, cols, row, r + 1);
+            var upsert = TryUpsertEdgeRow(database, txnId, cols, row, lineNumbers[r]);
             if (upsert.IsError(out var upsertErr))
             {
                 database.TryAbortTxn(txnId);

@@ -122,18 +122,15 @@ internal static class GraphPrimaryRegionLoader
 
     private static Result<ReadOnlyMemory<byte>> TrySlice(byte[] primary, ulong offset, ulong length, string regionName)
     {
-        // Checked casts throw OverflowException for offsets or lengths above int.MaxValue instead
-        // of wrapping.
-        var offsetInt = checked((int)offset);
-        var lengthInt = checked((int)length);
         // Rejects regions running past the file end; e.g. offset 90, length 20 on a 100-byte file
-        // fails. The sum can still overflow when both values are near int.MaxValue.
-        if (offsetInt < 0 || lengthInt < 0 || offsetInt + lengthInt > primary.Length)
+        // fails. The check runs on the unsigned values, so it cannot overflow, and the casts that
+        // follow only see values within the file length.
+        if (offset > (ulong)primary.Length || length > (ulong)primary.Length - offset)
         {
             return Result.Error<ReadOnlyMemory<byte>>(
                 GraphErrors.Format(regionName + " region outside primary file."));
         }
 
-        return Result.Success<ReadOnlyMemory<byte>>(primary.AsMemory(offsetInt, lengthInt));
+        return Result.Success<ReadOnlyMemory<byte>>(primary.AsMemory((int)offset, (int)length));
     }
 }

@@ -119,6 +119,12 @@ internal sealed partial class GraphHnswIndex
             return Result.Error(GraphErrors.Format("HNSW max level must be ≥ 0."));
         }
 
+        // Search starts at the entry node on the top level, so the entry node must reach it.
+        if (topology.MaxLevel > topology.Nodes[topology.EntryPoint].Level)
+        {
+            return Result.Error(GraphErrors.Format($"HNSW max level {topology.MaxLevel} is above the entry node's level."));
+        }
+
         for (var index = 0; index < postings.Count; index++)
         {
             var nodeTopology = topology.Nodes[index];
@@ -139,9 +145,10 @@ internal sealed partial class GraphHnswIndex
                 var neighbors = nodeTopology.NeighborsByLevel[level];
                 foreach (var neighbor in neighbors)
                 {
-                    if (neighbor < 0 || neighbor >= postings.Count)
+                    // A link on a level must point to a node that has that level too.
+                    if (neighbor < 0 || neighbor >= postings.Count || topology.Nodes[neighbor].Level < level)
                     {
-                        return Result.Error(GraphErrors.Format($"HNSW neighbor index {neighbor} out of range."));
+                        return Result.Error(GraphErrors.Format($"HNSW neighbor index {neighbor} out of range on level {level}."));
                     }
 
                     node.Neighbors[level].Add(neighbor);
