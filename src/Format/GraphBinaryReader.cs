@@ -128,7 +128,7 @@ internal ref struct GraphBinaryReader
         }
 
         var raw = BinaryPrimitives.ReadUInt32LittleEndian(_source[_position..]);
-        if (raw > int.MaxValue || (ulong)raw * (ulong)Math.Max(0, minBytesPerItem) > (ulong)(Remaining - 4))
+        if (raw > int.MaxValue || raw * (ulong)Math.Max(0, minBytesPerItem) > (ulong)(Remaining - 4))
         {
             return false;
         }

@@ -38,9 +38,9 @@ internal static class GraphLiveDurabilityOps
         ArgumentNullException.ThrowIfNull(rdf);
         ArgumentNullException.ThrowIfNull(indexes);
 
-        Result<(byte[] label, byte[] vecF32, byte[] prop, byte[] spatial)> idx =
+        Result<(byte[] postings, byte[] vector, byte[] fullText, byte[] geo)> idx =
             indexes.TryExportRegions(schema);
-        if (!idx.IsSuccess(out (byte[] label, byte[] vecF32, byte[] prop, byte[] spatial) blobs, out IError idxErr))
+        if (!idx.IsSuccess(out (byte[] postings, byte[] vector, byte[] fullText, byte[] geo) blobs, out IError idxErr))
         {
             return Result.Error<GraphFileHeader>(idxErr);
         }
@@ -48,10 +48,10 @@ internal static class GraphLiveDurabilityOps
         Result<byte[]> bytes = engine.TryMaterializePrimary(
             schema,
             rdf.Snapshot(),
-            blobs.label,
-            blobs.vecF32,
-            blobs.prop,
-            blobs.spatial);
+            blobs.postings,
+            blobs.vector,
+            blobs.fullText,
+            blobs.geo);
         if (!bytes.IsSuccess(out byte[] primary, out IError serErr))
         {
             return Result.Error<GraphFileHeader>(serErr);
@@ -108,10 +108,10 @@ internal static class GraphLiveDurabilityOps
         ArgumentException.ThrowIfNullOrWhiteSpace(walPath);
         ArgumentException.ThrowIfNullOrWhiteSpace(preparedSidecarPath);
 
-        string manifestPath = GraphBackupPaths.Combine(backupRootPath, "backup.manifest");
-        string primaryDest = GraphBackupPaths.Combine(backupRootPath, "store.mishgraph");
-        string walDest = GraphBackupPaths.Combine(backupRootPath, "store.mishgraph.wal");
-        string sidecarDest = GraphBackupPaths.Combine(backupRootPath, "store.mishgraph.mishprep");
+        string manifestPath = GraphBackupPaths.Combine(backupRootPath, GraphBackupFormatConstants.ManifestFileName);
+        string primaryDest = GraphBackupPaths.Combine(backupRootPath, GraphBackupFormatConstants.PrimaryFileName);
+        string walDest = GraphBackupPaths.Combine(backupRootPath, GraphBackupFormatConstants.WalFileName);
+        string sidecarDest = GraphBackupPaths.Combine(backupRootPath, GraphBackupFormatConstants.PreparedTxnFileName);
         // A single existing bundle file blocks the whole backup, so a partial earlier bundle is
         // never mixed with new files.
         if (files.FileExists(manifestPath) || files.FileExists(primaryDest) || files.FileExists(walDest)
@@ -138,13 +138,13 @@ internal static class GraphLiveDurabilityOps
             byte[] walBytes = files.ReadAllBytes(walPath);
             byte[] sidecarBytes = files.ReadAllBytes(preparedSidecarPath);
             GraphBackupManifest manifest = new(
-                2,
+                GraphBackupFormatConstants.FormatVersion,
                 lastCommittedTxnId,
                 walNextSequence,
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                "store.mishgraph",
-                "store.mishgraph.wal",
-                "store.mishgraph.mishprep");
+                GraphBackupFormatConstants.PrimaryFileName,
+                GraphBackupFormatConstants.WalFileName,
+                GraphBackupFormatConstants.PreparedTxnFileName);
             // The manifest is written last, so a bundle whose copy failed partway has no manifest.
             files.WriteAllBytesAtomic(primaryDest, primaryBytes);
             files.WriteAllBytesAtomic(walDest, walBytes);
@@ -184,7 +184,7 @@ internal static class GraphLiveDurabilityOps
             return Result.Error<GraphClusterBackupManifest>(relErr);
         }
 
-        string catalogPath = GraphBackupPaths.Combine(clusterBackupRootPath, "cluster.manifest");
+        string catalogPath = GraphBackupPaths.Combine(clusterBackupRootPath, GraphClusterBackupFormatConstants.ManifestFileName);
         // An existing catalog is rejected before the shard bundle is written. Otherwise a second
         // run would add shard files under an already catalogued backup.
         if (files.FileExists(catalogPath))

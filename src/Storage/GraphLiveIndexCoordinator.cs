@@ -150,7 +150,7 @@ internal sealed class GraphLiveIndexCoordinator
     }
 
     /// <summary>The regions in the order of the store file: index postings, vector, full-text, geo.</summary>
-    internal Result<(byte[] label, byte[] vecF32, byte[] prop, byte[] spatial)> TryExportRegions(GraphSchemaRegistry schema)
+    internal Result<(byte[] postings, byte[] vector, byte[] fullText, byte[] geo)> TryExportRegions(GraphSchemaRegistry schema)
     {
         if (!Secondary.TryExport(schema).IsSuccess(out var postings, out var error) ||
             !Vector.TryExport().IsSuccess(out var vector, out error) ||

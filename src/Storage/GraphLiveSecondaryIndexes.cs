@@ -363,10 +363,9 @@ internal sealed class GraphLiveSecondaryIndexes
 
 		internal LabelIndexState CloneInMemory()
 		{
-			var map = this._vertices;
 			var clone = new LabelIndexState(this.Schema)
 			{
-				_vertices = map,
+				_vertices = this._vertices,
 			};
 
 			// The constructor already added empty maps for the unique indexes. Here they are

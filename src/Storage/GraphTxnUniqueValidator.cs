@@ -7,12 +7,12 @@ using Robotico.Result;
 namespace PelraNor.Storage;
 
 /// <summary>
-/// Post-aplikační validace uniqueních indexů vůči pending stavu transakce.
-/// Validuje se vůči snapshotu živých sekundárních indexů + overlay z framed payloadů.
+/// Post-apply validation of unique indexes against the pending state of a transaction.
+/// Validates against a snapshot of the live secondary indexes plus an overlay from the framed payloads.
 /// </summary>
 internal static class GraphTxnUniqueValidator
 {
-    /// <summary>Zkontroluj commit transakce proti unique constraintům.</summary>
+    /// <summary>Checks a transaction commit against the unique constraints.</summary>
     internal static Result TryValidateAgainstPending(
         LiveGraphEngine engine,
         GraphSchemaRegistry schema,
@@ -73,7 +73,7 @@ internal static class GraphTxnUniqueValidator
                 case GraphWalPayloadKind.UpsertVertex:
                     if (!GraphWalPayloadCodec.TryReadUpsertVertex(payload).IsSuccess(out var uReply, out var uErr))
                         return Result.Error(uErr!);
-                    // Upsert ruší dřívější delete; upsert bez labelů je tombstone.
+                    // An upsert cancels an earlier delete; an upsert without labels is a tombstone.
                     deleted.Remove(uReply.vertexId);
                     if (uReply.labels.Length == 0)
                     {
@@ -120,21 +120,21 @@ internal static class GraphTxnUniqueValidator
                 var signature = BuildUniqueSignature(index);
                 // Keys are grouped per label and per index field layout, so equal values under
                 // different indexes or labels never collide.
-                var map = (label, signature);
-                if (!seenByUniqueKey.TryGetValue(map, out var triePerLabel))
+                var groupKey = (label, signature);
+                if (!seenByUniqueKey.TryGetValue(groupKey, out var ownersByKey))
                 {
                     // The comparer needs equal lengths matching the index, so keys of another
                     // width never count as equal.
-                    triePerLabel = new Dictionary<ImmutableArray<LorrovexCellValue>, ulong>(new UniqueKeyComparer(index));
-                    seenByUniqueKey[map] = triePerLabel;
+                    ownersByKey = new Dictionary<ImmutableArray<LorrovexCellValue>, ulong>(new UniqueKeyComparer(index));
+                    seenByUniqueKey[groupKey] = ownersByKey;
                 }
 
                 // Each node appears only once in the overlay, so a different owner here means two
                 // distinct vertices share one key.
-                if (triePerLabel.TryGetValue(key, out var ownerNodeId) && ownerNodeId != nodeId)
+                if (ownersByKey.TryGetValue(key, out var ownerNodeId) && ownerNodeId != nodeId)
                     return Result.Error(GraphErrors.Unique($"Unique index violation on label '{label}' ({signature})."));
 
-                triePerLabel[key] = nodeId;
+                ownersByKey[key] = nodeId;
             }
         }
 
@@ -163,7 +163,7 @@ internal static class GraphTxnUniqueValidator
                 if (deleted.Contains(ownerNodeId)) continue;
                 // The committed owner is rewritten in this transaction, so its new row was already
                 // checked by the in-transaction pass and the committed value no longer counts.
-                if (upserts.ContainsKey(ownerNodeId)) continue;   // owner přepsán v rámci txn
+                if (upserts.ContainsKey(ownerNodeId)) continue;
 
                 return Result.Error(GraphErrors.Unique($"Unique index violation on label '{label}' ({BuildUniqueSignature(index)})."));
             }
@@ -176,7 +176,7 @@ internal static class GraphTxnUniqueValidator
     {
         var builder = ImmutableArray.CreateBuilder<LorrovexCellValue>(index.Fields.Length);
         foreach (var f in index.Fields)
-            builder.Add(f.FieldOrdinal < cells.Length ? cells[(int)f.FieldOrdinal] : default);
+            builder.Add(f.FieldOrdinal < cells.Length ? cells[f.FieldOrdinal] : default);
         return builder.ToImmutable();
     }
 

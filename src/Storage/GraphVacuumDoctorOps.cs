@@ -1,8 +1,8 @@
 namespace PelraNor.Storage;
 
 /// <summary>
-/// Doctor report nad živým grafem: počty tombstone a živých vertexů, živé hrany,
-/// aktivní prepared větve, otevřená transakce a doporučení vacuum.
+/// Doctor report on the live graph: counts of tombstoned and alive vertices, alive edges,
+/// active prepared branches, an open transaction and a vacuum recommendation.
 /// </summary>
 public sealed record GraphVacuumDoctorReport(
     int TombstoneVertices,
@@ -12,12 +12,12 @@ public sealed record GraphVacuumDoctorReport(
     bool HasOpenTxn,
     bool RecommendVacuum);
 
-/// <summary>Vacuum volby; checkpoint + prepared compaction jsou default-on.</summary>
+/// <summary>Vacuum options; checkpoint and prepared compaction are on by default.</summary>
 public sealed record GraphVacuumOptions(
     bool Checkpoint = true,
     bool CompactPreparedSidecar = true);
 
-/// <summary>Výsledek vacuum operace.</summary>
+/// <summary>Result of a vacuum operation.</summary>
 public sealed record GraphVacuumResult(
     int TombstoneVerticesBefore,
     int AliveVertices,

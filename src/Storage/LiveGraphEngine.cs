@@ -309,7 +309,7 @@ internal sealed class LiveGraphEngine
                 continue;
             }
 
-            var labels = _vertexLabelIds[i].Select(id => new GraphLabelId(id)).ToArray().ToImmutableArray();
+            var labels = _vertexLabelIds[i].Select(id => new GraphLabelId(id)).ToImmutableArray();
             var props = ImmutableArray<LorrovexCellValue>.Empty;
             if (propertyType is not null && _propertyRows[i].Length > 0)
             {

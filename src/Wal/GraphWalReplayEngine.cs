@@ -186,8 +186,8 @@ internal static class GraphWalReplayEngine
             {
                 var upsert = GraphWalPayloadCodec.TryReadUpsertVertex(payload);
                 if (!upsert.IsSuccess(out var upsertValue, out var uErr)) return Result.Error(uErr);
-                var (_, v, types, props) = upsertValue;
-                var insert = engine.UpsertVertex(v, types, props);
+                var (_, v, labels, props) = upsertValue;
+                var insert = engine.UpsertVertex(v, labels, props);
                 if (insert.IsError(out var iErr)) return Result.Error(iErr);
             }
             else if (kind == GraphWalPayloadKind.UpsertEdge)
@@ -202,15 +202,15 @@ internal static class GraphWalReplayEngine
             {
                 var ec = GraphWalPayloadCodec.TryReadUpsertEdgeCells(payload);
                 if (!ec.IsSuccess(out var ecValue, out var ecErr)) return Result.Error(ecErr);
-                var (_, fromU, toU, etU, wire) = ecValue;
-                var apply = engine.UpsertEdgeCells(fromU, toU, etU, wire);
+                var (_, fromU, toU, etU, cellBody) = ecValue;
+                var apply = engine.UpsertEdgeCells(fromU, toU, etU, cellBody);
                 if (apply.IsError(out var applyErr)) return Result.Error(applyErr);
             }
             else if (kind == GraphWalPayloadKind.DeleteVertex)
             {
                 var dv = GraphWalPayloadCodec.TryReadDeleteVertex(payload);
                 if (!dv.IsSuccess(out var dvValue, out var dvErr)) return Result.Error(dvErr);
-                var dr = engine.DeleteVertex(dvValue.Item2);
+                var dr = engine.DeleteVertex(dvValue.vertexId);
                 if (dr.IsError(out var drErr)) return Result.Error(drErr);
             }
             else if (kind == GraphWalPayloadKind.DeleteEdge)
