@@ -32,7 +32,7 @@ public static class PelraNorDatabase
         using (fileStream)
         {
             // The check rejects any file shorter than 512 bytes before the header is parsed.
-            if (fileStream.Length < 512L)
+            if (fileStream.Length < GraphFileHeader.ByteLength)
                 return Result.Error<IPelraNorDatabase>(GraphErrors.Format("Graph store truncated (header)."));
 
             // The whole file is loaded into memory; the checked cast throws OverflowException for

@@ -123,7 +123,7 @@ public static class PelraNorLiveDatabaseFactory
         }
 
         fileAccess ??= new PhysicalFileAccess();
-        var manifestPath = GraphBackupPaths.Combine(backupRootPath, "backup.manifest");
+        var manifestPath = GraphBackupPaths.Combine(backupRootPath, GraphBackupFormatConstants.ManifestFileName);
 
         try
         {

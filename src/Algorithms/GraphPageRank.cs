@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using PelraNor.Abstractions;
 using PelraNor.Storage;
 using Robotico.Result;
 using Robotico.Result.Errors;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
-using PelraNor.Abstractions;
 using PelraNor.Model;
 using PelraNor.Storage;
 using Robotico.Result;

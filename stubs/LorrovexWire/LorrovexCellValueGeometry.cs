@@ -281,7 +281,7 @@ public static class LorrovexCellValueGeometry
         private List<Coordinate> ReadPoints(int dims)
         {
             var count = ReadUInt32();
-            if ((ulong)count * (ulong)(dims * 8) > (ulong)(_source.Length - _position))
+            if (count * (ulong)(dims * 8) > (ulong)(_source.Length - _position))
             {
                 throw new FormatException("Point count exceeds the remaining bytes.");
             }

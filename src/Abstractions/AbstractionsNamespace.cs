@@ -1,2 +1,0 @@
-// The algorithm files import this namespace; it holds no types.
-namespace PelraNor.Abstractions;
