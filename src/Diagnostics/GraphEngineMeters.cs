@@ -3,7 +3,7 @@ using System.Diagnostics.Metrics;
 namespace PelraNor.Diagnostics;
 
 /// <summary>
-/// .NET metrics surface for the live <see cref="Engine.GraphDatabase"/> (§12.1).
+/// .NET metrics surface for the live <see cref="PelraNorLiveDatabase"/>.
 /// Counters are inert until an OpenTelemetry/Prometheus exporter listens on the
 /// <see cref="MeterName"/> meter; recording is an allocation-free increment.
 /// </summary>
@@ -39,7 +39,7 @@ public static class GraphEngineMeters
         "pelranor.cluster_failovers", description: "Partition failovers");
 
     /// <summary>Records one algorithm invocation for the given algorithm kind.</summary>
-    /// <param name="kind">Algorithm identifier (e.g. <c>louvain</c>).</param>
+    /// <param name="kind">Algorithm identifier (e.g. <c>community-lp</c>).</param>
     public static void RecordAlgo(string kind)
         => AlgoRuns.Add(1, new KeyValuePair<string, object?>("algo", kind));
 

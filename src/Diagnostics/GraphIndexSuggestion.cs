@@ -17,8 +17,8 @@ public sealed record GraphIndexSuggestion(
     string Reason);
 
 /// <summary>
-/// Schema-driven index advice: (1) <see cref="GraphExplainPlan.MissingIndexHints"/>
-/// from PlanShape / Explain, and (2) label properties that would benefit from an index
+/// Schema-driven index advice: (1) the <see cref="GraphExplainPlan"/>
+/// from Explain, and (2) label properties that would benefit from an index
 /// but are not yet registered on the schema.
 /// </summary>
 public sealed record GraphIndexSuggestionResult(

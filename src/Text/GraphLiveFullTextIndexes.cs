@@ -103,11 +103,11 @@ internal sealed class GraphLiveFullTextIndexes
                         vertexIdsBuilder.ToImmutable(),
                         frequencies.ToImmutable()));
                 }
-                var documentLengths = state.DocumentLengths.Keys.ToList();
-                documentLengths.Sort();
+                var documentIds = state.DocumentLengths.Keys.ToList();
+                documentIds.Sort();
                 var documentLengthsBuilder =
-                    ImmutableArray.CreateBuilder<GraphFullTextRegionCodec.DocumentLength>(documentLengths.Count);
-                foreach (var vertexId in documentLengths)
+                    ImmutableArray.CreateBuilder<GraphFullTextRegionCodec.DocumentLength>(documentIds.Count);
+                foreach (var vertexId in documentIds)
                 {
                     documentLengthsBuilder.Add(new GraphFullTextRegionCodec.DocumentLength(vertexId, (uint)state.DocumentLengths[vertexId]));
                 }
@@ -409,13 +409,7 @@ internal sealed class GraphLiveFullTextIndexes
 
                     if (intersection is null)
                     {
-                        var copy = new HashSet<ulong>();
-                        foreach (var vertexId in set)
-                        {
-                            copy.Add(vertexId);
-                        }
-
-                        intersection = copy;
+                        intersection = new HashSet<ulong>(set);
                         continue;
                     }
 

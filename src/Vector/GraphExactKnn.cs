@@ -57,14 +57,14 @@ internal static class GraphExactKnn
         return (float)Math.Sqrt(sum);
     }
 
-    // Shared exact top-K selection. Higher scoreValue ranks above lower; ties break by vertex id.
-    internal static List<GraphVectorSearchHit> SelectTopK(List<(ulong VertexId, float scoreValue)> scored, int k)
+    // Shared exact top-K selection. Higher score ranks above lower; ties break by vertex id.
+    internal static List<GraphVectorSearchHit> SelectTopK(List<(ulong VertexId, float Score)> scored, int k)
     {
         // Sorts the caller's list in place and then truncates it, so the list passed in is
         // changed.
         scored.Sort((left, right) =>
         {
-            var compare = right.scoreValue.CompareTo(left.scoreValue);
+            var compare = right.Score.CompareTo(left.Score);
             // Ties on score fall back to ascending vertex id, which keeps the order repeatable;
             // for example, two hits scoring 0.9 come out as id 4 before id 7.
             return compare != 0 ? compare : left.VertexId.CompareTo(right.VertexId);
@@ -77,9 +77,9 @@ internal static class GraphExactKnn
         }
 
         var hits = new List<GraphVectorSearchHit>(scored.Count);
-        foreach (var (vertexId, scoreValue) in scored)
+        foreach (var (vertexId, score) in scored)
         {
-            hits.Add(new GraphVectorSearchHit(vertexId, scoreValue));
+            hits.Add(new GraphVectorSearchHit(vertexId, score));
         }
 
         return hits;

@@ -191,7 +191,7 @@ internal sealed class GraphIvfIndex
         // Nprobe is capped at the list count, so asking for more lists than exist simply scans all
         // of them.
         var probe = Math.Min(_parameters.Nprobe, _lists.Count);
-        var ranked = new List<(int Index, float Centroid)>(_lists.Count);
+        var ranked = new List<(int Index, float Score)>(_lists.Count);
         for (var listIndex = 0; listIndex < _lists.Count; listIndex++)
         {
             ranked.Add((listIndex, GraphExactKnn.Score(_metric, query, _lists[listIndex].Centroid)));
@@ -201,7 +201,7 @@ internal sealed class GraphIvfIndex
         // lists is deterministic.
         ranked.Sort(static (left, right) =>
         {
-            var compared = right.Centroid.CompareTo(left.Centroid);
+            var compared = right.Score.CompareTo(left.Score);
             return compared != 0 ? compared : left.Index.CompareTo(right.Index);
         });
 
@@ -209,7 +209,7 @@ internal sealed class GraphIvfIndex
         var candidates = new List<(ulong Handle, float Score)>();
         // Scratch buffers are allocated once per query and reused for every member. Both are sized
         // to the vector dimension.
-        var lut = pq is null ? null : new float[dimensions];
+        var reconScratch = pq is null ? null : new float[dimensions];
         var residualScratch = pq is not null && residualPq ? new float[dimensions] : null;
         for (var listOrder = 0; listOrder < probe; listOrder++)
         {
@@ -222,9 +222,9 @@ internal sealed class GraphIvfIndex
                 // list being scanned is passed in. Coded paths look up by posting index, so the
                 // quantizer's code order must match posting order.
                 var score = pq is not null && residualPq
-                    ? pq.ScoreResidualCoded(query, centroid, memberIndex, lut!, residualScratch!)
+                    ? pq.ScoreResidualCoded(query, centroid, memberIndex, reconScratch!, residualScratch!)
                     : pq is not null
-                        ? pq.ScoreCoded(query, memberIndex, lut!)
+                        ? pq.ScoreCoded(query, memberIndex, reconScratch!)
                         : GraphExactKnn.Score(_metric, query, vector);
                 candidates.Add((handle, score));
             }

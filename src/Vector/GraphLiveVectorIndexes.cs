@@ -234,7 +234,7 @@ internal sealed class GraphLiveVectorIndexes
             ArgumentNullException.ThrowIfNull(schema);
 
             var resolved = Registration.TryResolveRegistration(descriptor, schema);
-            if (!resolved.IsSuccess(out var wired, out var error))
+            if (!resolved.IsSuccess(out var registration, out var error))
                 return Result.Error(error);
 
             var key = new GraphLabelPropertyIndexKey(descriptor.LabelName, descriptor.PropertyFieldName);
@@ -248,7 +248,7 @@ internal sealed class GraphLiveVectorIndexes
             if (collision.IsError(out var keyError))
                 return Result.Error(keyError);
 
-            host._byKey[key] = new IndexState(descriptor, wired.LabelSchema, wired.FieldOrdinal);
+            host._byKey[key] = new IndexState(descriptor, registration.LabelSchema, registration.FieldOrdinal);
             return Result.Success();
         }
 
@@ -284,10 +284,8 @@ internal sealed class GraphLiveVectorIndexes
             foreach (var state in host._byKey.Values)
             {
                 var embeddings = ImmutableArray.CreateBuilder<GraphVectorRegionCodec.VertexEmbedding>(state.Postings.Count);
-                foreach (var postingPair in state.Postings)
+                foreach (var (vertexId, embedding) in state.Postings)
                 {
-                    var vertexId = postingPair.VertexId;
-                    var embedding = postingPair.Embedding;
                     embeddings.Add(new GraphVectorRegionCodec.VertexEmbedding(vertexId, embedding));
                 }
 
@@ -337,7 +335,7 @@ internal sealed class GraphLiveVectorIndexes
             foreach (var entry in entries)
             {
                 var resolved = Registration.TryResolveRegistration(entry.Descriptor, schema);
-                if (!resolved.IsSuccess(out var wired, out var resolveError))
+                if (!resolved.IsSuccess(out var registration, out var resolveError))
                 {
                     host._byKey.Clear();
                     // Schema resolution errors are re-wrapped as format errors because here they
@@ -346,7 +344,7 @@ internal sealed class GraphLiveVectorIndexes
                 }
 
                 var key = new GraphLabelPropertyIndexKey(entry.Descriptor.LabelName, entry.Descriptor.PropertyFieldName);
-                var state = new IndexState(entry.Descriptor, wired.LabelSchema, wired.FieldOrdinal);
+                var state = new IndexState(entry.Descriptor, registration.LabelSchema, registration.FieldOrdinal);
                 foreach (var embedding in entry.Embeddings)
                 {
                     // Every stored embedding must have exactly the descriptor's dimension count;
@@ -572,10 +570,8 @@ internal sealed class GraphLiveVectorIndexes
             float[]? seed = null;
             // Takes the first posting whose id matches the seed; a vertex with several postings is
             // represented by the earliest one added.
-            foreach (var postingPair in state.Postings)
+            foreach (var (vertexId, embedding) in state.Postings)
             {
-                var vertexId = postingPair.VertexId;
-                var embedding = postingPair.Embedding;
                 if (vertexId == seedVertexId)
                 {
                     seed = embedding;
@@ -665,10 +661,8 @@ internal sealed class GraphLiveVectorIndexes
 
             // Exact scan scores every posting; cost grows linearly with the number of postings.
             var scored = new List<(ulong VertexId, float Score)>(state.Postings.Count);
-            foreach (var pair in state.Postings)
+            foreach (var (vertexId, embedding) in state.Postings)
             {
-                var vertexId = pair.VertexId;
-                var embedding = pair.Embedding;
                 scored.Add((vertexId, GraphExactKnn.Score(state.Descriptor.Metric, query, embedding)));
             }
 

@@ -137,16 +137,16 @@ internal sealed partial class GraphHnswIndex
 
             var remap = new int[index._nodes.Count];
             var alive = new List<Node>();
-            for (var index2 = 0; index2 < index._nodes.Count; index2++)
+            for (var nodeIndex = 0; nodeIndex < index._nodes.Count; nodeIndex++)
             {
-                if (index._nodes[index2].IsDeleted)
+                if (index._nodes[nodeIndex].IsDeleted)
                 {
-                    remap[index2] = -1;
+                    remap[nodeIndex] = -1;
                     continue;
                 }
 
-                remap[index2] = alive.Count;
-                alive.Add(index._nodes[index2]);
+                remap[nodeIndex] = alive.Count;
+                alive.Add(index._nodes[nodeIndex]);
             }
 
             foreach (var node in alive)
