@@ -62,10 +62,9 @@ public static class GraphClusterBackup
                 return Result.Error<GraphClusterBackupManifest>(GraphErrors.Backup($"Duplicate shard entry for node '{shard.NodeId}'."));
         }
 
-        ushort formatVersion = 1;
         long createdUnixMilliseconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         GraphClusterBackupManifest catalog = new(
-            formatVersion,
+            GraphClusterBackupFormatConstants.FormatVersion,
             createdUnixMilliseconds,
             coordinator,
             topology,
@@ -76,7 +75,7 @@ public static class GraphClusterBackup
         if (!encoded.IsSuccess(out byte[]? buffer, out IError? err))
             return Result.Error<GraphClusterBackupManifest>(err);
 
-        string manifestPath = GraphBackupPaths.Combine(clusterRootPath, "cluster.manifest");
+        string manifestPath = GraphBackupPaths.Combine(clusterRootPath, GraphClusterBackupFormatConstants.ManifestFileName);
         try
         {
             // Never overwrites an existing catalog.
@@ -102,7 +101,7 @@ public static class GraphClusterBackup
         if (string.IsNullOrWhiteSpace(clusterRootPath))
             return Result.Error<GraphClusterBackupManifest>(GraphErrors.Path("Cluster backup root path is required."));
 
-        string manifestPath = GraphBackupPaths.Combine(clusterRootPath, "cluster.manifest");
+        string manifestPath = GraphBackupPaths.Combine(clusterRootPath, GraphClusterBackupFormatConstants.ManifestFileName);
         try
         {
             if (!files.FileExists(manifestPath))
@@ -181,7 +180,7 @@ public static class GraphClusterBackup
         IFileAccessPort files,
         string shardRoot)
     {
-        string manifestPath = GraphBackupPaths.Combine(shardRoot, "backup.manifest");
+        string manifestPath = GraphBackupPaths.Combine(shardRoot, GraphBackupFormatConstants.ManifestFileName);
         try
         {
             if (!files.FileExists(manifestPath))

@@ -84,7 +84,7 @@ internal static class GraphClusterBackupManifestCodec
         var o = 4;
         var formatVersion = BinaryPrimitives.ReadUInt16LittleEndian(bytes[o..]);
         o += 2;
-        if (formatVersion != 1)
+        if (formatVersion != GraphClusterBackupFormatConstants.FormatVersion)
             return Result.Error<GraphClusterBackupManifest>(GraphErrors.Restore($"Unsupported cluster backup catalog version {formatVersion}."));
         // Skips the two reserved bytes; their value is not checked on read.
         o += 2;

@@ -7,7 +7,6 @@ using Robotico.Result.Errors;
 
 namespace PelraNor.Cluster;
 
-// --- PelraNor.Cluster/GraphLiveTxnParticipantRpcOps.cs ---
 internal static class GraphLiveTxnParticipantRpcOps
 {
     internal static Result<GraphTxnPrepareResponse> TryHandlePrepare(

@@ -6,7 +6,7 @@ using PelraNor.Wal;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
-/// <summary>Stages P2 vertex/edge mutations into a <see cref="GraphLiveOpenTxn"/> with leader preflight and dual-write index validation.</summary>
+/// <summary>Stages vertex/edge mutations into a <see cref="GraphLiveOpenTxn"/> with leader preflight and dual-write index validation.</summary>
 internal static class GraphLiveTxnStagingOps
 {
     /// <summary>Validates leadership, records participants, and appends an upsert-vertex mutation frame.</summary>
@@ -28,7 +28,6 @@ internal static class GraphLiveTxnStagingOps
             return Result.Error(txnError);
         }
 
-        var ot = openTxn;
         // Leadership is checked before participants are recorded, so a rejected mutation leaves
         // the participant set unchanged.
         var leaderResult = TryRequireLeaderOrBuffer(partitionMap, raft, transport, vertexId);
@@ -39,7 +38,7 @@ internal static class GraphLiveTxnStagingOps
 
         // Fails once the transaction is preparing; a frame staged after prepare would never reach
         // the participants already collected.
-        var partResult = TryAccrueVertexParticipant(ot, partitionMap, vertexId);
+        var partResult = TryAccrueVertexParticipant(openTxn, partitionMap, vertexId);
         if (partResult.IsError(out var partError))
         {
             return Result.Error(partError);
@@ -54,7 +53,7 @@ internal static class GraphLiveTxnStagingOps
         var payload = GraphWalPayloadCodec.BuildUpsertVertexPayload(txnId, vertexId, labelIds, propertyRowBody);
         // The frame is keyed by the vertex's own partition, so commit collection can route it to
         // that partition's leader.
-        ot.Frames.Add((vertexPart, GraphWalPayloadKind.MutationUpsertVertex, payload));
+        openTxn.Frames.Add((vertexPart, GraphWalPayloadKind.MutationUpsertVertex, payload));
         return Result.Success();
     }
 
@@ -75,7 +74,6 @@ internal static class GraphLiveTxnStagingOps
             return Result.Error(txnError);
         }
 
-        var ot = openTxn;
         // With a transport, both endpoints only need to resolve; without one, both partitions must
         // be led locally.
         var leaderResult = TryRequireLeadersOrBufferEdge(partitionMap, raft, transport, source, target);
@@ -86,7 +84,7 @@ internal static class GraphLiveTxnStagingOps
 
         // Both source and target partitions join the transaction, even though the frame is stored
         // under the source partition only.
-        var partResult = TryAccrueEdgeParticipants(ot, partitionMap, source, target);
+        var partResult = TryAccrueEdgeParticipants(openTxn, partitionMap, source, target);
         if (partResult.IsError(out var partError))
         {
             return Result.Error(partError);
@@ -101,7 +99,7 @@ internal static class GraphLiveTxnStagingOps
         var payload = GraphWalPayloadCodec.BuildUpsertEdgePayload(txnId, source, target, edgeTypeId);
         // Edge frames always live under the source partition; the target partition is reached only
         // through its recorded participation.
-        ot.Frames.Add((place.SourcePartition, GraphWalPayloadKind.MutationUpsertEdge, payload));
+        openTxn.Frames.Add((place.SourcePartition, GraphWalPayloadKind.MutationUpsertEdge, payload));
         return Result.Success();
     }
 
@@ -123,14 +121,13 @@ internal static class GraphLiveTxnStagingOps
             return Result.Error(txnError);
         }
 
-        var ot = openTxn;
         var leaderResult = TryRequireLeadersOrBufferEdge(partitionMap, raft, transport, source, target);
         if (leaderResult.IsError(out var leaderError))
         {
             return Result.Error(leaderError);
         }
 
-        var partResult = TryAccrueEdgeParticipants(ot, partitionMap, source, target);
+        var partResult = TryAccrueEdgeParticipants(openTxn, partitionMap, source, target);
         if (partResult.IsError(out var partError))
         {
             return Result.Error(partError);
@@ -144,7 +141,7 @@ internal static class GraphLiveTxnStagingOps
 
         // The cell body is carried as given, so its layout is the codec's responsibility.
         var payload = GraphWalPayloadCodec.BuildUpsertEdgeCellsPayload(txnId, source, target, edgeTypeId, cellBody);
-        ot.Frames.Add((place.SourcePartition, GraphWalPayloadKind.MutationUpsertEdgeCells, payload));
+        openTxn.Frames.Add((place.SourcePartition, GraphWalPayloadKind.MutationUpsertEdgeCells, payload));
         return Result.Success();
     }
 
@@ -163,7 +160,6 @@ internal static class GraphLiveTxnStagingOps
             return Result.Error(txnError);
         }
 
-        var ot = openTxn;
         // Deletes go through the same leadership and prepare checks as upserts, so a delete cannot
         // slip in after prepare.
         var leaderResult = TryRequireLeaderOrBuffer(partitionMap, raft, transport, vertexId);
@@ -172,7 +168,7 @@ internal static class GraphLiveTxnStagingOps
             return Result.Error(leaderError);
         }
 
-        var partResult = TryAccrueVertexParticipant(ot, partitionMap, vertexId);
+        var partResult = TryAccrueVertexParticipant(openTxn, partitionMap, vertexId);
         if (partResult.IsError(out var partError))
         {
             return Result.Error(partError);
@@ -185,7 +181,7 @@ internal static class GraphLiveTxnStagingOps
         }
 
         var payload = GraphWalPayloadCodec.BuildDeleteVertexPayload(txnId, vertexId);
-        ot.Frames.Add((vertexPart, GraphWalPayloadKind.MutationDeleteVertex, payload));
+        openTxn.Frames.Add((vertexPart, GraphWalPayloadKind.MutationDeleteVertex, payload));
         return Result.Success();
     }
 
@@ -206,14 +202,13 @@ internal static class GraphLiveTxnStagingOps
             return Result.Error(txnError);
         }
 
-        var ot = openTxn;
         var leaderResult = TryRequireLeadersOrBufferEdge(partitionMap, raft, transport, source, target);
         if (leaderResult.IsError(out var leaderError))
         {
             return Result.Error(leaderError);
         }
 
-        var partResult = TryAccrueEdgeParticipants(ot, partitionMap, source, target);
+        var partResult = TryAccrueEdgeParticipants(openTxn, partitionMap, source, target);
         if (partResult.IsError(out var partError))
         {
             return Result.Error(partError);
@@ -226,7 +221,7 @@ internal static class GraphLiveTxnStagingOps
         }
 
         var payload = GraphWalPayloadCodec.BuildDeleteEdgePayload(txnId, source, target, edgeTypeId);
-        ot.Frames.Add((place.SourcePartition, GraphWalPayloadKind.MutationDeleteEdge, payload));
+        openTxn.Frames.Add((place.SourcePartition, GraphWalPayloadKind.MutationDeleteEdge, payload));
         return Result.Success();
     }
 

@@ -82,15 +82,15 @@ internal static class GraphTxnEngineApply
         foreach (var frame in frames)
         {
             var kind = frame.Kind;
-            var rest = frame.Payload;
+            var payload = frame.Payload;
             if (kind == GraphWalPayloadKind.UpsertVertex)
             {
-                var parsed = GraphWalPayloadCodec.TryReadUpsertVertex(rest);
+                var parsed = GraphWalPayloadCodec.TryReadUpsertVertex(payload);
                 if (!parsed.IsSuccess(out var fields, out var parseError))
                     return Result.Error(parseError);
                 // Ids at or above int.MaxValue are refused, because the vertex count is an int and
                 // id + 1 must still fit in it.
-                if (fields.vertexId >= (ulong)int.MaxValue)
+                if (fields.vertexId >= int.MaxValue)
                     return Result.Error(GraphErrors.Txn($"Vertex id {fields.vertexId} out of range."));
                 // A frame for vertex 9 needs at least 10 dense slots, for example.
                 var need = fields.vertexId + 1UL;
@@ -102,10 +102,10 @@ internal static class GraphTxnEngineApply
             // Edge frames are skipped, so padding never grows storage for an edge endpoint alone.
             if (kind == GraphWalPayloadKind.DeleteVertex)
             {
-                var parsed = GraphWalPayloadCodec.TryReadDeleteVertex(rest);
+                var parsed = GraphWalPayloadCodec.TryReadDeleteVertex(payload);
                 if (!parsed.IsSuccess(out var fields, out var parseError))
                     return Result.Error(parseError);
-                if (fields.vertexId >= (ulong)int.MaxValue)
+                if (fields.vertexId >= int.MaxValue)
                     return Result.Error(GraphErrors.Txn($"Vertex id {fields.vertexId} out of range."));
                 var need = fields.vertexId + 1UL;
                 if (need > needVertexCount)

@@ -160,9 +160,9 @@ internal sealed class GraphTxnParticipantHost
 
         // The stored branch is dropped only after every frame has applied, so a failed apply
         // leaves it in place for a retry.
-        var destroy = _store.TryForget(request.CoordinatorNodeId, request.CoordinatorTxnId);
-        if (destroy.IsError(out var tombstoneError))
-            return Result.Success(new GraphTxnCommitResponse(false, tombstoneError!.Code ?? "MGR_TXN_PREP"));
+        var forgotten = _store.TryForget(request.CoordinatorNodeId, request.CoordinatorTxnId);
+        if (forgotten.IsError(out var forgetError))
+            return Result.Success(new GraphTxnCommitResponse(false, forgetError!.Code ?? "MGR_TXN_PREP"));
 
         _branches.Remove(key);
 
@@ -188,8 +188,8 @@ internal sealed class GraphTxnParticipantHost
 
         // Abort drops the stored branch first and removes it from memory only if that works; an
         // unknown key still reports success unless the store fails.
-        var destroy = _store.TryForget(request.CoordinatorNodeId, request.CoordinatorTxnId);
-        if (destroy.IsError(out var err))
+        var forget = _store.TryForget(request.CoordinatorNodeId, request.CoordinatorTxnId);
+        if (forget.IsError(out var err))
             return Result.Success(new GraphTxnAbortResponse(false, err!.Code ?? "MGR_TXN_PREP"));
 
         _branches.Remove(key);
