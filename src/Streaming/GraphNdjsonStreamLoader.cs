@@ -265,8 +265,7 @@ public static class GraphNdjsonStreamLoader
     {
         try
         {
-            var doc = JsonDocument.Parse(line);
-            return Result.Success<JsonDocument>(doc);
+            return Result.Success(JsonDocument.Parse(line));
         }
         catch (JsonException ex)
         {

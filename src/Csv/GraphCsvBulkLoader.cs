@@ -1,165 +1,10 @@
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using PelraNor.Ingest;
 using PelraNor.Schema;
 using LorrovexWire;
 using Robotico.Result;
-using Robotico.Result.Errors;
 
 namespace PelraNor.Csv;
 
-// --- PelraNor.Csv/GraphCsvText.cs ---
-internal static class GraphCsvText
-{
-    /// <summary>
-    /// Splits the whole text into rows of cells. Blank or whitespace-only lines are skipped but
-    /// still counted, so the line numbers in errors match the source text. The first malformed line
-    /// stops the parse and its error is returned; no partial grid is returned.
-    /// lineNumbers receives each kept row's source line number.
-    /// </summary>
-    internal static Result<IReadOnlyList<string[]>> TryParseRows(string csvText, List<int> lineNumbers)
-    {
-        ArgumentNullException.ThrowIfNull(csvText);
-        var rows = new List<string[]>();
-        using var reader = new StringReader(csvText);
-        var lineNo = 0;
-        string? line;
-        while ((line = reader.ReadLine()) is not null)
-        {
-            lineNo++;
-            if (string.IsNullOrWhiteSpace(line))
-                continue;
-            var parsed = TrySplitLine(line, lineNo);
-            if (!parsed.IsSuccess(out var cells, out var err))
-                return Result.Error<IReadOnlyList<string[]>>(err);
-            rows.Add(cells);
-            lineNumbers.Add(lineNo);
-        }
-
-        return Result.Success<IReadOnlyList<string[]>>(rows);
-    }
-
-    /// <summary>
-    /// Splits one line on commas, with RFC 4180 style quoting: a doubled quote inside quotes gives
-    /// one literal quote. A quote outside quotes only switches quoting on and is not kept, so a"b"c
-    /// reads as abc. Cells are not trimmed. An empty line here gives one empty cell.
-    /// </summary>
-    internal static Result<string[]> TrySplitLine(string line, int lineNo)
-    {
-        var cells = new List<string>();
-        var sb = new System.Text.StringBuilder();
-        var inQuotes = false;
-        for (var i = 0; i < line.Length; i++)
-        {
-            var ch = line[i];
-            if (inQuotes)
-            {
-                if (ch == '"')
-                {
-                    // The pair "" inside a quoted cell is an escaped quote. The index skips the
-                    // second quote so it cannot close the cell.
-                    if (i + 1 < line.Length && line[i + 1] == '"')
-                    {
-                        sb.Append('"');
-                        i++;
-                        continue;
-                    }
-
-                    inQuotes = false;
-                    continue;
-                }
-
-                sb.Append(ch);
-                continue;
-            }
-
-            if (ch == '"')
-            {
-                inQuotes = true;
-                continue;
-            }
-
-            if (ch == ',')
-            {
-                cells.Add(sb.ToString());
-                sb.Clear();
-                continue;
-            }
-
-            sb.Append(ch);
-        }
-
-        // A quoted cell cannot span lines, because rows are read line by line. A quote still open
-        // at the end of the line is an error.
-        if (inQuotes)
-            return Result.Error<string[]>(GraphErrors.Csv("CSV line " + lineNo.ToString(CultureInfo.InvariantCulture) + ": unclosed quote."));
-
-        // The last cell has no trailing comma, so it is added here. This means a line with n
-        // commas always gives n+1 cells.
-        cells.Add(sb.ToString());
-        return Result.Success(cells.ToArray());
-    }
-}
-
-// --- PelraNor.Csv/GraphCsvCellParser.cs ---
-internal static class GraphCsvCellParser
-{
-    private const string ErrorCode = "MGR_CSV";
-
-    internal static Result<LorrovexCellValue> TryParse(LorrovexWireType wire, string text)
-    {
-        ArgumentNullException.ThrowIfNull(text);
-        // An empty cell is rejected before the codec sees it, so every schema field needs a value
-        // in every row.
-        if (text.Length == 0)
-            return Result.Error<LorrovexCellValue>(new SimpleError(
-                $"Empty CSV token for wire type '{wire}'.",
-                ErrorCode,
-                ErrorSeverity.Error,
-                null,
-                null));
-
-        return GraphIngestTextCellCodec.TryParse(wire, text, ErrorCode);
-    }
-}
-
-// --- PelraNor.Csv/GraphCsvLoadStats.cs ---
-/// <summary>Result of a CSV bulk load.</summary>
-public sealed record GraphCsvLoadStats(int RowsLoaded, ulong TransactionId);
-
-// --- PelraNor.Csv/GraphCsvVertexLoadOptions.cs ---
-/// <summary>Options for loading vertices from CSV.</summary>
-public sealed class GraphCsvVertexLoadOptions
-{
-    /// <summary>Vertex label name; must have a property schema.</summary>
-    public required string LabelName { get; init; }
-
-    /// <summary>Column name for vertex id (unsigned 64-bit text).</summary>
-    public string IdColumnName { get; init; } = "_id";
-
-    /// <summary>First row is a header when true.</summary>
-    public bool HasHeader { get; init; } = true;
-}
-
-// --- PelraNor.Csv/GraphCsvEdgeLoadOptions.cs ---
-/// <summary>Options for loading edges from CSV.</summary>
-public sealed class GraphCsvEdgeLoadOptions
-{
-    /// <summary>Source endpoint column name.</summary>
-    public string SourceColumnName { get; init; } = "_source";
-
-    /// <summary>Target endpoint column name.</summary>
-    public string TargetColumnName { get; init; } = "_target";
-
-    /// <summary>Edge type name column name.</summary>
-    public string TypeColumnName { get; init; } = "_type";
-
-    /// <summary>First row is a header when true.</summary>
-    public bool HasHeader { get; init; } = true;
-}
-
-// --- PelraNor.Csv/GraphCsvBulkLoader.cs ---
 /// <summary>Loads vertices and edges from CSV text into a single-node live database.</summary>
 public static class GraphCsvBulkLoader
 {
@@ -327,13 +172,12 @@ public static class GraphCsvBulkLoader
             cells[f] = cell;
         }
 
-        // The span is taken over this local, so the vertex gets exactly one label.
-        uint labelIdScratch = labelId;
+        // The span is taken over the label id, so the vertex gets exactly one label.
         return database.TryUpsertVertexCells(
             txnId,
             vertexId,
-            new ReadOnlySpan<uint>(in labelIdScratch),
-            System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(cells.ToArray()));
+            new ReadOnlySpan<uint>(in labelId),
+            System.Runtime.InteropServices.ImmutableCollectionsMarshal.AsImmutableArray(cells));
     }
 
     private static Result TryUpsertEdgeRow(
